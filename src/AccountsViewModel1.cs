@@ -4,7 +4,6 @@ using SkiaSharp;
 using System.Linq;
 using NorleNia.Helpers;
 using System.Collections.ObjectModel;
-using Xamarin.Auth;
 using Microcharts.Forms;
 using System.Net.Http;
 using System;

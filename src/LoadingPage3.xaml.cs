@@ -110,6 +110,13 @@ namespace NorleNia {
 
         public string temp2 = " ";
         
+        [System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
+        private void InitializeComponent() {
+            global::Xamarin.Forms.Xaml.Extensions.LoadFromXaml(this, typeof(LoadingPage3));
+            Activity = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.StackLayout>(this, "Activity");
+            activityIndicator = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.ActivityIndicator>(this, "activityIndicator");
+        }
+
         public LoadingPage3() {
             this.InitializeComponent();
 
@@ -132,7 +139,7 @@ namespace NorleNia {
         {
             if (string.IsNullOrEmpty(TotalAmount))
             {
-                _ = await DisplayAlert("Alert", "There was a problem processing your request. Please check your network connection and try your request again", "Ok");
+                await DisplayAlert("Alert", "There was a problem processing your request. Please check your network connection and try your request again", "Ok");
                 await Navigation.PushAsync(new MenuPage(), false);
                 // Clear the navigation stack
                 foreach (var p in Navigation.NavigationStack.ToList())
@@ -142,6 +149,15 @@ namespace NorleNia {
             }
             else
             {
+                // PayNow0 reads the account's figures from NewDashBoard's fields.
+                NewDashBoard.TotalAmount = TotalAmount;
+                NewDashBoard.PastDueAmount = PastDueAmount;
+                NewDashBoard.isPrepaidYN = isPrepaidYN;
+                NewDashBoard.prepaidBalanceDEC = prepaidBalanceDEC;
+                NewDashBoard.minPrepayPaymentAmountDEC = minPrepayPaymentAmountDEC;
+                NewDashBoard.disconnectFlag = disconnectFlag;
+                NewDashBoard.AllowIVRCutoffPayment = AllowIVRCutoffPayment;
+                NewDashBoard.cutoffListYN = cutoffListYN;
                 await Navigation.PushAsync(new PayNow0(), false);
                 Navigation.RemovePage(this);
             }
@@ -197,7 +213,7 @@ namespace NorleNia {
 
                     default:
 
-                        _ = await DisplayAlert("Alert", "There was a problem processing your request. Please check your network connection and try your request again", "Ok");
+                        await DisplayAlert("Alert", "There was a problem processing your request. Please check your network connection and try your request again", "Ok");
                         await Navigation.PushAsync(new MenuPage(), false);
                         // Clear the navigation stack
                         foreach (var p in Navigation.NavigationStack.ToList())
@@ -210,7 +226,7 @@ namespace NorleNia {
             else
             {
 
-               _ = await DisplayAlert("Alert", "There was a problem processing your request. Please check your network connection and try your request again", "Ok");
+               await DisplayAlert("Alert", "There was a problem processing your request. Please check your network connection and try your request again", "Ok");
                 await Navigation.PushAsync(new MenuPage(), false);
                 // Clear the navigation stack
                 foreach (var p in Navigation.NavigationStack.ToList())
@@ -289,7 +305,7 @@ namespace NorleNia {
 
                             default:
 
-                                _ = await DisplayAlert("Alert", "There was a problem processing your request. Please check your network connection and try your request again", "Ok");
+                                await DisplayAlert("Alert", "There was a problem processing your request. Please check your network connection and try your request again", "Ok");
                                 await Navigation.PushAsync(new MenuPage(), false);
                                 // Clear the navigation stack
                                 foreach (var p in Navigation.NavigationStack.ToList())
@@ -307,7 +323,7 @@ namespace NorleNia {
 
                     {
 
-                        _ = await DisplayAlert("Alert", "There was a problem processing your request. Please check your network connection and try your request again", "Ok");
+                        await DisplayAlert("Alert", "There was a problem processing your request. Please check your network connection and try your request again", "Ok");
                         await Navigation.PushAsync(new MenuPage(), false);
                         // Clear the navigation stack
                         foreach (var p in Navigation.NavigationStack.ToList())
@@ -325,7 +341,7 @@ namespace NorleNia {
                 {
 
                     _ = e.ToString();
-                    _ = await DisplayAlert("Alert", "There was a problem processing your request. Please check your network connection and try your request again", "Ok");
+                    await DisplayAlert("Alert", "There was a problem processing your request. Please check your network connection and try your request again", "Ok");
                     await Navigation.PushAsync(new MenuPage(), false);
                     // Clear the navigation stack
                     foreach (var p in Navigation.NavigationStack.ToList())
@@ -373,7 +389,7 @@ namespace NorleNia {
                     
                     content = null;
 
-                    _ = await DisplayAlert("Error", "Our servers are currently under maintenance!  Please try logging into the app again in a few minutes.", "Ok");
+                    await DisplayAlert("Error", "Our servers are currently under maintenance!  Please try logging into the app again in a few minutes.", "Ok");
 
                     await Navigation.PushAsync(new MenuPage(), false);
 
@@ -397,7 +413,7 @@ namespace NorleNia {
 
 
 
-                _ = await DisplayAlert("Error", "Our servers are currently under maintenance!  Please try logging into the app again in a few minutes.", "Ok");
+                await DisplayAlert("Error", "Our servers are currently under maintenance!  Please try logging into the app again in a few minutes.", "Ok");
 
                 await Navigation.PushAsync(new MenuPage(), false);
 
@@ -425,6 +441,10 @@ namespace NorleNia {
                     {
                         AllowIVRCutoffPayment = xmlReader.ReadString().ToString();
 
+                    }
+                    if ((xmlReader.Name.Equals("draftFlag")) && (xmlReader.NodeType == XmlNodeType.Element))
+                    {
+                        NewDashBoard.draftFlag = xmlReader.ReadString();
                     }
                     if ((xmlReader.Name.Equals("disconnectFlag")) && (xmlReader.NodeType == XmlNodeType.Element))
                     {
@@ -651,7 +671,7 @@ namespace NorleNia {
                 _ = e;
                 content = null;
 
-                _ = await DisplayAlert("Alert", "There was a problem processing your request. Please check your network connection and try your request again", "Ok");
+                await DisplayAlert("Alert", "There was a problem processing your request. Please check your network connection and try your request again", "Ok");
                 await Navigation.PushAsync(new MenuPage(), false);
                 // Clear the navigation stack
                 foreach (var p in Navigation.NavigationStack.ToList())

@@ -1,5 +1,4 @@
 using System;
-using Android.Content;
 using NorleNia.Helpers;
 using System.Linq;
 using Xamarin.Forms;
@@ -10,12 +9,10 @@ using System.Text;
 using System.Net.Http.Headers;
 using System.IO;
 using System.Xml;
-using Java.Net;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Xml.Serialization;
-using NorleNia.Renderers;
 using System.Globalization;
 
 namespace NorleNia

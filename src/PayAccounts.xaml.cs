@@ -33,8 +33,13 @@ namespace NorleNia
 			await SecureStorage.SetAsync("Identifier0", (e.SelectedItem as PayItem).AccountNumber.ToString()); //this is a pass through variable
 			// The selection is cleared only after the push completes, so the same account can be
 			// tapped again.
-			await Navigation.PushAsync(new PayNow0(), animated: false);
+			await Navigation.PushAsync(new LoadingPage3(), animated: false);
 			((ListView)sender).SelectedItem = null;
+		}
+
+		private void InitializeComponent ()
+		{
+			__InitComponentRuntime ();
 		}
 
 		private void __InitComponentRuntime ()

@@ -1,4 +1,3 @@
-using NorleNia.Droid;
 using NorleNia.Helpers;
 using NorleNia.Styles;
 using System;
@@ -12,7 +11,6 @@ using System.Xml;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Xamarin.Essentials;
-using Plugin.CurrentActivity;
 
 namespace NorleNia
 {

@@ -47,6 +47,19 @@ namespace NorleNia
         String ATSID12;
         String ATSID13;
 
+        public SignUpThree()
+        {
+            InitializeComponent();
+            // The picker lists the questions in the order the service returned them, so the
+            // one-based position is the question id sent back.
+            foreach (var question in SignUpOne.QuestionDescription)
+            {
+                Picker.Items.Add(question);
+            }
+            UpdateInfo();
+            BindingContext = this;
+        }
+
         private async void UpdateInfo()
         {
             UserName = VarCode.UtilityName;

@@ -1,3 +1,5 @@
+[assembly: global::Xamarin.Forms.Xaml.XamlResourceIdAttribute("NorleNia.Styles.DarkTheme.xaml", "Styles/DarkTheme.xaml", typeof(global::NorleNia.Styles.DarkTheme))]
+
 namespace NorleNia.Styles {
     [global::Xamarin.Forms.Xaml.XamlCompilationAttribute(global::Xamarin.Forms.Xaml.XamlCompilationOptions.Compile)]
     [global::Xamarin.Forms.Xaml.XamlFilePathAttribute("/Users/builder/Projects/NorleNia/NorleNia/Styles/DarkTheme.xaml")]
@@ -6,6 +8,10 @@ namespace NorleNia.Styles {
         public DarkTheme() {
             // The dictionary stays empty until this call loads the DarkTheme entries.
             this.InitializeComponent();
+        }
+
+        private void InitializeComponent() {
+            this.__InitComponentRuntime();
         }
 
         private void __InitComponentRuntime() {

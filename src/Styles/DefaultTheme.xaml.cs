@@ -1,3 +1,5 @@
+[assembly: global::Xamarin.Forms.Xaml.XamlResourceIdAttribute("NorleNia.Styles.DefaultTheme.xaml", "Styles/DefaultTheme.xaml", typeof(global::NorleNia.Styles.DefaultTheme))]
+
 namespace NorleNia.Styles {
     [global::Xamarin.Forms.Xaml.XamlCompilationAttribute(global::Xamarin.Forms.Xaml.XamlCompilationOptions.Compile)]
     [global::Xamarin.Forms.Xaml.XamlFilePathAttribute("/Users/builder/Projects/NorleNia/NorleNia/Styles/DefaultTheme.xaml")]
@@ -6,6 +8,10 @@ namespace NorleNia.Styles {
         public DefaultTheme() {
             // Every new DefaultTheme instance gets its own copy of the entries from this call.
             this.InitializeComponent();
+        }
+
+        private void InitializeComponent() {
+            this.__InitComponentRuntime();
         }
 
         private void __InitComponentRuntime() {

@@ -1,3 +1,5 @@
+[assembly: global::Xamarin.Forms.Xaml.XamlResourceIdAttribute("NorleNia.Styles.LightTheme.xaml", "Styles/LightTheme.xaml", typeof(global::NorleNia.Styles.LightTheme))]
+
 namespace NorleNia.Styles {
     [global::Xamarin.Forms.Xaml.XamlCompilationAttribute(global::Xamarin.Forms.Xaml.XamlCompilationOptions.Compile)]
     [global::Xamarin.Forms.Xaml.XamlFilePathAttribute("/Users/builder/Projects/NorleNia/NorleNia/Styles/LightTheme.xaml")]
@@ -9,6 +11,10 @@ namespace NorleNia.Styles {
         /// </summary>
         public LightTheme() {
             this.InitializeComponent();
+        }
+
+        private void InitializeComponent() {
+            this.__InitComponentRuntime();
         }
 
         private void __InitComponentRuntime() {
