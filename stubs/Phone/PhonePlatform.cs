@@ -150,6 +150,9 @@ namespace NorleNia.Phone
         /// (Application.Current = makeApp()), starts it and waits until it is idle.
         /// Throws PhoneCrashException if the app crashes while starting.
         /// </summary>
+        /// <summary>The light or dark theme the phone's settings ask apps for.</summary>
+        public static OSAppTheme RequestedTheme { get; set; } = OSAppTheme.Light;
+
         public static PhoneHost Start(Func<Application> makeApp)
         {
             if (makeApp == null) throw new ArgumentNullException(nameof(makeApp));
@@ -706,7 +709,7 @@ namespace NorleNia.Phone
 
         public bool IsInvokeRequired => !_ui.IsCurrent;
         public string RuntimePlatform => Device.Android;
-        public OSAppTheme RequestedTheme => OSAppTheme.Light;
+        public OSAppTheme RequestedTheme => PhoneHost.RequestedTheme;
 
         public void BeginInvokeOnMainThread(Action action) => _ui.Post(_ => action(), null);
 

@@ -18,6 +18,10 @@ namespace NorleNia.Phone
             // an exception on any other thread ends the process as it would on a phone; say so first
             AppDomain.CurrentDomain.UnhandledException += (s, e) => Console.WriteLine("[crash] " + e.ExceptionObject);
 
+            // "--dark" starts the phone with its dark theme setting, as a phone's settings would.
+            if (Array.IndexOf(args, "--dark") >= 0)
+                PhoneHost.RequestedTheme = Xamarin.Forms.OSAppTheme.Dark;
+
             PhoneHost host;
             try
             {

@@ -1,0 +1,66 @@
+using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Builder;
+using NorleNia.Helpers;
+using NorleNia.Phone;
+using NorleNia.Server;
+using Xamarin.Forms;
+
+// The app keeps its state in statics, so the tests run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace NorleNia.Tests;
+
+/// <summary>
+/// One test's world: a fresh service replacement (its data changed as the test asks) with
+/// VarCode's service addresses pointed at it, the app started on the phone stand-in, and the
+/// console, where the phone's browser and dialer write, captured.
+/// </summary>
+public abstract class AppSession : IDisposable
+{
+    const string Service = "http://localhost:5091/";
+    readonly WebApplication server;
+    readonly TextWriter console = Console.Out;
+    protected readonly StringWriter Opened = new();
+    protected readonly PhoneHost Phone;
+
+    protected AppSession() : this(_ => { }, OSAppTheme.Light) { }
+
+    protected AppSession(Action<JsonNode> changeData, OSAppTheme theme = OSAppTheme.Light)
+    {
+        var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.json")))!;
+        changeData(data);
+        var file = Path.GetTempFileName();
+        File.WriteAllText(file, data.ToJsonString());
+        server = ServiceReplacement.Build(Service.TrimEnd('/'), file);
+        server.StartAsync().GetAwaiter().GetResult();
+        VarCode.AppUrl = Service + "ats";
+        VarCode.SEDCFee = Service + "fee";
+        VarCode.Mailurl = Service + "mail";
+
+        Console.SetOut(Opened);
+        PhoneHost.RequestedTheme = theme;
+        Phone = PhoneHost.Start(() => new App());
+    }
+
+    /// <summary>Runs the commands as typed on the phone and returns the last screen.</summary>
+    protected string Run(params string[] commands)
+    {
+        string screen = Phone.Screen();
+        foreach (var command in commands)
+            screen = Phone.Run(command);
+        return screen;
+    }
+
+    protected string SignIn(string email = "jane@example.com", string password = "Power123") =>
+        Run($"type Email {email}", $"type Password {password}", "tap Sign In");
+
+    protected static string Stored(string key) => Xamarin.Essentials.SecureStorage.GetAsync(key).Result;
+
+    public void Dispose()
+    {
+        Phone.Dispose();
+        Console.SetOut(console);
+        server.StopAsync().GetAwaiter().GetResult();
+        ((IDisposable)server).Dispose();
+    }
+}
