@@ -18,21 +18,14 @@ namespace NorleNia.Tests;
 public abstract class AppSession : IDisposable
 {
     const string Service = "http://localhost:5091/";
-    readonly WebApplication server;
+    WebApplication server;
     readonly TextWriter console = Console.Out;
     protected readonly StringWriter Opened = new();
     protected readonly PhoneHost Phone;
 
-    protected AppSession() : this(_ => { }, OSAppTheme.Light) { }
-
-    protected AppSession(Action<JsonNode> changeData, OSAppTheme theme = OSAppTheme.Light)
+    protected AppSession(OSAppTheme theme = OSAppTheme.Light)
     {
-        var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.json")))!;
-        changeData(data);
-        var file = Path.GetTempFileName();
-        File.WriteAllText(file, data.ToJsonString());
-        server = ServiceReplacement.Build(Service.TrimEnd('/'), file);
-        server.StartAsync().GetAwaiter().GetResult();
+        server = StartServer(_ => { });
         VarCode.AppUrl = Service + "ats";
         VarCode.SEDCFee = Service + "fee";
         VarCode.Mailurl = Service + "mail";
@@ -40,6 +33,30 @@ public abstract class AppSession : IDisposable
         Console.SetOut(Opened);
         PhoneHost.RequestedTheme = theme;
         Phone = PhoneHost.Start(() => new App());
+    }
+
+    static WebApplication StartServer(Action<JsonNode> changeData)
+    {
+        var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.json")))!;
+        changeData(data);
+        var file = Path.GetTempFileName();
+        File.WriteAllText(file, data.ToJsonString());
+        var started = ServiceReplacement.Build(Service.TrimEnd('/'), file);
+        started.StartAsync().GetAwaiter().GetResult();
+        return started;
+    }
+
+    /// <summary>Restarts the service replacement with its data changed, before the app calls it.</summary>
+    protected void ChangeData(Action<JsonNode> change)
+    {
+        StopServer();
+        server = StartServer(change);
+    }
+
+    void StopServer()
+    {
+        server.StopAsync().GetAwaiter().GetResult();
+        ((IDisposable)server).Dispose();
     }
 
     /// <summary>Runs the commands as typed on the phone and returns the last screen.</summary>
@@ -60,7 +77,6 @@ public abstract class AppSession : IDisposable
     {
         Phone.Dispose();
         Console.SetOut(console);
-        server.StopAsync().GetAwaiter().GetResult();
-        ((IDisposable)server).Dispose();
+        StopServer();
     }
 }

@@ -31,15 +31,11 @@ public class SignInTests : AppSession
         Assert.Contains("ALERT Sign In Failed", SignIn(password: "wrong"));
         Assert.Contains("(NavigationPage[1] > MainPage)", Run("answer"));
     }
-}
-
-public class MaintenanceTests : AppSession
-{
-    public MaintenanceTests() : base(data => data["maintenance"] = true) { }
 
     [Fact]
     public void SignInDuringMaintenanceReturnsToSignIn()
     {
+        ChangeData(data => data["maintenance"] = true);
         Assert.Contains("ALERT Error: Our servers are currently under maintenance!", SignIn());
         Assert.Contains("(NavigationPage[1] > MainPage)", Run("answer"));
     }
