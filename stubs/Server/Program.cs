@@ -179,7 +179,7 @@ public static class ServiceReplacement
                 int callId = ++state.LastCallId;
                 state.Outages.Add(new Outage(callId, key1, Key(keys, "ATSkey2"), Key(keys, "ATSkey3"), DateTime.Now));
                 root.Add(new XElement("callId", callId));
-                return $"{key1} -> callId {callId}";
+                return $"{key1} '{Key(keys, "ATSkey2")}' code {Key(keys, "ATSkey3")} -> callId {callId}";
             }
 
             case "getRegistrationSecretQuestions":
