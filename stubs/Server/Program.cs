@@ -207,7 +207,7 @@ public static class ServiceReplacement
                     QuestionId = questionId, Answer = Key(keys, "ATSkey3"),
                 });
                 root.Add(new XElement("status", "Success"), new XElement("statusMsg", $"User {email} registered for account {key1}."));
-                return $"{key1} {email} -> Success";
+                return $"{key1} {email} question {questionId} -> Success";
             }
 
             default:
