@@ -109,8 +109,9 @@ namespace NorleNia
             NewsA = new ObservableCollection<AccountItemA>();
 
             // The accounts list and the other LoadingPage1 lists below are parallel, so the index
-            // of Identifier0 in accounts selects the same account in each.
-            int indexnumber = LoadingPage1.accounts.IndexOf(Identifier0);
+            // of Identifier0 in accounts selects the same account in each. It is read here, since
+            // UpdateInfo's read may not have finished yet.
+            int indexnumber = LoadingPage1.accounts.IndexOf(SecureStorage.GetAsync("Identifier0").Result);
 
             // This is the data for the single profile view
             NewsA.Add(new AccountItemA

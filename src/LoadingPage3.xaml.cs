@@ -665,7 +665,7 @@ namespace NorleNia {
                 content = null;
 
             }
-            catch (System.Xml.XmlException e)
+            catch (Exception e)
             {
 
                 _ = e;

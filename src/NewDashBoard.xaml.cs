@@ -661,7 +661,7 @@ namespace NorleNia
         {
             // Thirteen positional keys. Unused slots carry the literal "None", and ATSkey12 and
             // ATSkey13 always hold the action name and the TestorLive value.
-            string json = "{\"ATSkey1\":\"" + ATSID1 + "\",\"ATSkey2\":\"" + ATSID2 + "\",\"ATSkey3\":\"" + ATSID3 + "\",\"ATSkey4\":\"" + ATSID4 + "\",\"ATSkey5\":\"" + ATSID5 + "\",\"ATSkey6\":\"" + ATSID6 + "\",\"ATSkey7\":\"" + ATSID7 + "\",\"ATSkey8\":\"" + ATSID8 + "\",\"ATSkey9\":\"" + ATSID9 + "\",\"ATSkey10\":\"" + ATSID10 + "\",\"ATSkey11\":\"" + ATSID11 + "\",\"ATSkey12\":\"" + ATSID12 + "\",\"ATSkey13\":\"" + ATSID13 + "\"}";
+            string json = JsonConvert.SerializeObject(new Dictionary<string, string> { { "ATSkey1", ATSID1 ?? "" }, { "ATSkey2", ATSID2 ?? "" }, { "ATSkey3", ATSID3 ?? "" }, { "ATSkey4", ATSID4 ?? "" }, { "ATSkey5", ATSID5 ?? "" }, { "ATSkey6", ATSID6 ?? "" }, { "ATSkey7", ATSID7 ?? "" }, { "ATSkey8", ATSID8 ?? "" }, { "ATSkey9", ATSID9 ?? "" }, { "ATSkey10", ATSID10 ?? "" }, { "ATSkey11", ATSID11 ?? "" }, { "ATSkey12", ATSID12 ?? "" }, { "ATSkey13", ATSID13 ?? "" } });
 
             string Url = VarCode.AppUrl;
             String Action = await SecureStorage.GetAsync("SoapAction");
@@ -1059,7 +1059,7 @@ namespace NorleNia
 
             // An empty total means the account details could not be filled in, so all pages are
             // cleared and the menu becomes the only page.
-            if (string.IsNullOrEmpty(TotalAmount.ToString()))
+            if (string.IsNullOrEmpty(TotalAmount))
             {
                 ((VisualElement)popupAccountsView).IsVisible = false;
                 ((VisualElement)activityIndicator).IsVisible = false;
@@ -1215,6 +1215,8 @@ namespace NorleNia
         {
             try
             {
+                // An earlier report's callId must not count for this one.
+                callId = null;
                 XmlReader xmlReader = XmlReader.Create(new StringReader(content));
                 while (xmlReader.Read())
                 {
@@ -1309,7 +1311,7 @@ namespace NorleNia
         {
             // Sixteen positional keys. Labels and values alternate from Mailkey5 onward, and
             // Mailkey16 carries the action.
-            string json = "{\"Mailkey1\":\"" + MailID1 + "\",\"Mailkey2\":\"" + MailID2 + "\",\"Mailkey3\":\"" + MailID3 + "\",\"Mailkey4\":\"" + MailID4 + "\",\"Mailkey5\":\"" + MailID5 + "\",\"Mailkey6\":\"" + MailID6 + "\",\"Mailkey7\":\"" + MailID7 + "\",\"Mailkey8\":\"" + MailID8 + "\",\"Mailkey9\":\"" + MailID9 + "\",\"Mailkey10\":\"" + MailID10 + "\",\"Mailkey11\":\"" + MailID11 + "\",\"Mailkey12\":\"" + MailID12 + "\",\"Mailkey13\":\"" + MailID13 + "\",\"Mailkey14\":\"" + MailID14 + "\",\"Mailkey15\":\"" + MailID15 + "\",\"Mailkey16\":\"" + MailID16 + "\"}";
+            string json = JsonConvert.SerializeObject(new Dictionary<string, string> { { "Mailkey1", MailID1 ?? "" }, { "Mailkey2", MailID2 ?? "" }, { "Mailkey3", MailID3 ?? "" }, { "Mailkey4", MailID4 ?? "" }, { "Mailkey5", MailID5 ?? "" }, { "Mailkey6", MailID6 ?? "" }, { "Mailkey7", MailID7 ?? "" }, { "Mailkey8", MailID8 ?? "" }, { "Mailkey9", MailID9 ?? "" }, { "Mailkey10", MailID10 ?? "" }, { "Mailkey11", MailID11 ?? "" }, { "Mailkey12", MailID12 ?? "" }, { "Mailkey13", MailID13 ?? "" }, { "Mailkey14", MailID14 ?? "" }, { "Mailkey15", MailID15 ?? "" }, { "Mailkey16", MailID16 ?? "" } });
 
             string Url = VarCode.Mailurl;
 

@@ -68,7 +68,7 @@ namespace NorleNia
             var NotEnough1 = decimal.Parse(NewDashBoard.minPrepayPaymentAmountDEC, NumberStyles.Currency);
             var MaxPayment = decimal.Parse(NewDashBoard.prepaidBalanceDEC, NumberStyles.Currency);
 
-            // The limits are checked in this order: empty, below 1, above VarCode.MaxPayment, then
+            // The limits are checked in this order: empty, not a number or below 1, above VarCode.MaxPayment, then
             // the prepaid minimum. The first failure shows an alert and stops without calling the
             // fee service.
             if (String.IsNullOrEmpty(Total.Text))
@@ -77,7 +77,7 @@ namespace NorleNia
                 return;
             }
 
-            else if(decimal.Parse(Total.Text, style) < 1)
+            else if(!decimal.TryParse(Total.Text, style, CultureInfo.CurrentCulture, out decimal typed) || typed < 1)
             {
                 await DisplayAlert("Error", "Payment amount must be greater than $1 and less than $3000.", "Ok");
                 return;

@@ -241,7 +241,9 @@ namespace NorleNia
             try
             {
                 // The reply is read as XML even though the request went out as JSON. Only the text
-                // of secretQuestionDesc elements is kept, in document order.
+                // of secretQuestionDesc elements is kept, in document order, in place of an
+                // earlier fetch's.
+                QuestionDescription.Clear();
                 XmlReader reader = XmlReader.Create(new StringReader(contents));
                 while (reader.Read())
                 {

@@ -105,8 +105,8 @@ namespace NorleNia
 
         private async void RegisterOAUserReturn()
         {
-            // Status is read from SecureStorage, which outlives a single attempt. A reply without
-            // a status element leaves the value from any earlier attempt in place.
+            // Status is read from SecureStorage, which outlives a single attempt. CallregisterOAUser
+            // clears it first, so a reply without a status element counts as failure.
             Status1 = await SecureStorage.GetAsync("Status");
             StatusMsg1 = await SecureStorage.GetAsync("StatusMsg");
             // Only "Failed" or a null or empty status counts as failure. Any other text, including
@@ -270,6 +270,7 @@ namespace NorleNia
         {
             try
             {
+                await SecureStorage.SetAsync("Status", "");
                 XmlReader reader = XmlReader.Create(new StringReader(contents));
                 while (reader.Read())
                 {

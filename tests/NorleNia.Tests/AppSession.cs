@@ -71,6 +71,21 @@ public abstract class AppSession : IDisposable
     protected string SignIn(string email = "jane@example.com", string password = "Power123") =>
         Run($"type Email {email}", $"type Password {password}", "tap Sign In");
 
+    /// <summary>A service at <paramref name="url"/> that answers its first call with <paramref name="reply"/>.</summary>
+    protected static System.Net.HttpListener AnswerOnce(string url, string reply)
+    {
+        var service = new System.Net.HttpListener();
+        service.Prefixes.Add(url);
+        service.Start();
+        _ = Task.Run(async () =>
+        {
+            var call = await service.GetContextAsync();
+            call.Response.OutputStream.Write(System.Text.Encoding.UTF8.GetBytes(reply));
+            call.Response.Close();
+        });
+        return service;
+    }
+
     protected static string Stored(string key) => Xamarin.Essentials.SecureStorage.GetAsync(key).Result;
 
     public void Dispose()

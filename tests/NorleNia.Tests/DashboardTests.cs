@@ -80,6 +80,16 @@ public class DashboardTests : AppSession
     }
 
     [Fact]
+    public void AccountManagementSendsAPasswordWithAQuoteIntact()
+    {
+        ChangeData(data => data["users"]![0]!["password"] = "Pow\"er123");
+        SignIn(password: "Pow\"er123");
+        Run("menu", "tap Accounts", "select 1", "answer", "tap Account Management");
+
+        Assert.Matches(Regex.Escape(VarCode.LoginURL) + "[0-9a-f-]{36}&accountno=1001", Opened.ToString());
+    }
+
+    [Fact]
     public void ReportOutageIsOfferedOnlyForEligibleAccountsAndReports()
     {
         Assert.DoesNotContain("Report Outage", Dashboard(2));
@@ -87,6 +97,10 @@ public class DashboardTests : AppSession
 
         Assert.Contains("ALERT Success: Your outage has been reported!", Run("answer Yes"));
         Assert.Contains("=== NewDashBoard", Run("answer"));
+
+        // a later report that the service does not take is not counted as the earlier success
+        ChangeData(data => data["accounts"]!.AsObject().Remove("1001"));
+        Assert.Contains("ALERT Error: There was a problem reporting your outage!", Run("tap Report Outage", "answer No Power", "answer Yes"));
     }
 
     [Fact]

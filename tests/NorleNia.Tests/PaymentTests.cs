@@ -1,5 +1,3 @@
-using System.Net;
-using System.Text;
 using System.Text.Json.Nodes;
 using NorleNia.Helpers;
 
@@ -44,7 +42,7 @@ public class PaymentTests : AppSession
         Assert.Contains("You currently have a credit of $25.40 on account 1002.", PayNow(2));
 
         Assert.Contains("ALERT Error: Payment amount must be greater than $1 and less than $3000.", Run("tap Next"));
-        foreach (var amount in new[] { "0.50", "3000.01" })
+        foreach (var amount in new[] { "0.50", "3000.01", "abc" })
         {
             Run("answer");
             Assert.Contains("ALERT Error: Payment amount must be greater than $1 and less than $3000.", Run($"type Total {amount}", "tap Next"));
@@ -73,6 +71,19 @@ public class PaymentTests : AppSession
     }
 
     [Fact]
+    public void AnAccountReplyWithoutALastPaymentReturnsToTheMenu()
+    {
+        ChangeData(data =>
+        {
+            data["accounts"]!["1001"]!["details"]!["lastPaymentAmount"] = "";
+            data["accounts"]!["1001"]!["details"]!["lastPaymentDate"] = "";
+        });
+
+        Assert.Contains("ALERT Alert: There was a problem processing your request.", PayNow(1));
+        Assert.Contains("=== LogoPage", Run("answer"));
+    }
+
+    [Fact]
     public void ADisconnectedAccountIsTurnedAway()
     {
         var screen = PayNow(1, "sam@example.com", "Sunny456");
@@ -84,15 +95,7 @@ public class PaymentTests : AppSession
     [Fact]
     public void AFeeServiceFailureReturnsToTheMenu()
     {
-        using var feeService = new HttpListener();
-        feeService.Prefixes.Add("http://localhost:5094/");
-        feeService.Start();
-        _ = Task.Run(async () =>
-        {
-            var call = await feeService.GetContextAsync();
-            call.Response.OutputStream.Write(Encoding.UTF8.GetBytes("{\"statuscode\":\"500\"}"));
-            call.Response.Close();
-        });
+        using var feeService = AnswerOnce("http://localhost:5094/", "{\"statuscode\":\"500\"}");
         VarCode.SEDCFee = "http://localhost:5094/";
         PayNow(1);
 

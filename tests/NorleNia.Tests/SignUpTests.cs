@@ -1,3 +1,5 @@
+using NorleNia.Helpers;
+
 namespace NorleNia.Tests;
 
 public class SignUpTests : AppSession
@@ -23,6 +25,28 @@ public class SignUpTests : AppSession
 
         SignIn("alex@example.com", "Ridge789");
         Assert.Contains("1. 3001 | Alex Moreau", Run("menu", "tap Accounts"));
+    }
+
+    [Fact]
+    public void FetchingTheQuestionsAgainListsThemOnce()
+    {
+        Run("tap Sign Up", "type Account 3001", "type Verification 4321", "tap Next", "back", "tap Next");
+        var screen = Run("type Email alex@example.com", "type Password Ridge789", "type Confirm Ridge789", "tap Next");
+
+        Assert.Contains("4) What was the make of your first car?", screen);
+        Assert.DoesNotContain("| 5)", screen);
+    }
+
+    [Fact]
+    public void AReplyWithoutAStatusFailsEvenAfterAnEarlierSuccess()
+    {
+        UpToSignUpThree("4321");
+        Run("pick 2", "type Answer Norle", "tap Submit", "answer");
+        UpToSignUpThree("4321");
+        using var registration = AnswerOnce("http://localhost:5095/", "<registerOAUserResponse><statusMsg>busy</statusMsg></registerOAUserResponse>");
+        VarCode.AppUrl = "http://localhost:5095/";
+
+        Assert.Contains("ALERT Error: Registration Failed!", Run("pick 2", "type Answer Norle", "tap Submit"));
     }
 
     [Fact]
