@@ -83,7 +83,7 @@ namespace NorleNia
                 return;
             }
 
-            else if (decimal.Parse(Total.Text, style) > VarCode.MaxPayment)
+            else if (typed > VarCode.MaxPayment)
             {
                 await DisplayAlert("Error", "Payment amount must be greater than $1 and less than $3000.", "Ok");
                 return;
