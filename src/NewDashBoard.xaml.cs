@@ -146,18 +146,18 @@ namespace NorleNia
                 // LoadingPage1.OutageList.
                 if (LoadingPage1.OutageList.Contains(AccountNumber))
                 {
-                    ((VisualElement)ReportBTN).IsVisible = true;
-                    ((VisualElement)ReportTXT).IsVisible = true;
+                    ReportBTN.IsVisible = true;
+                    ReportTXT.IsVisible = true;
                 }
                 else
                 {
-                    ((VisualElement)ReportBTN).IsVisible = false;
-                    ((VisualElement)ReportTXT).IsVisible = false;
+                    ReportBTN.IsVisible = false;
+                    ReportTXT.IsVisible = false;
                 }
 
-                ((VisualElement)popupAccountsView).IsVisible = true;
-                ((VisualElement)activityIndicator).IsVisible = true;
-                ((VisualElement)AccountA).IsVisible = false;
+                popupAccountsView.IsVisible = true;
+                activityIndicator.IsVisible = true;
+                AccountA.IsVisible = false;
                 await SecureStorage.SetAsync("SoapAction", "accountDetails");
                 ATSCallSelection();
             });
@@ -165,7 +165,7 @@ namespace NorleNia
 
         private async void PopupButton_Closed(object sender, EventArgs e)
         {
-            ((VisualElement)popupAccountsView).IsVisible = true;
+            popupAccountsView.IsVisible = true;
         }
 
         private async void OnSelection(object sender, SelectedItemChangedEventArgs e)
@@ -182,8 +182,8 @@ namespace NorleNia
                 await SecureStorage.SetAsync("Identifier0", (e.SelectedItem as AccountItemB).AccountNumber.ToString());
                 Device.BeginInvokeOnMainThread(async () =>
                 {
-                    ((VisualElement)activityIndicator).IsVisible = true;
-                    ((VisualElement)AccountA).IsVisible = false;
+                    activityIndicator.IsVisible = true;
+                    AccountA.IsVisible = false;
                     await SecureStorage.SetAsync("SoapAction", "accountDetails");
                     ATSCallSelection();
                 });
@@ -196,8 +196,8 @@ namespace NorleNia
 
             if (WasSelected == "Outage")
             {
-                ((VisualElement)popupAccountsView).IsVisible = false;
-                ((VisualElement)activityIndicator).IsVisible = false;
+                popupAccountsView.IsVisible = false;
+                activityIndicator.IsVisible = false;
                 // The account must be stored before UpdateInfo and the pushed page read
                 // Identifier0.
                 await SecureStorage.SetAsync("Identifier0", (e.SelectedItem as AccountItemB).AccountNumber.ToString());
@@ -209,8 +209,8 @@ namespace NorleNia
 
             if (WasSelected == "Service")
             {
-                ((VisualElement)popupAccountsView).IsVisible = false;
-                ((VisualElement)activityIndicator).IsVisible = false;
+                popupAccountsView.IsVisible = false;
+                activityIndicator.IsVisible = false;
                 await SecureStorage.SetAsync("Identifier0", (e.SelectedItem as AccountItemB).AccountNumber.ToString());
                 UpdateInfo();
                 await Navigation.PushAsync(new SOPage(), false);
@@ -221,8 +221,8 @@ namespace NorleNia
 
             if (WasSelected == "Pay")
             {
-                ((VisualElement)popupAccountsView).IsVisible = false;
-                ((VisualElement)activityIndicator).IsVisible = false;
+                popupAccountsView.IsVisible = false;
+                activityIndicator.IsVisible = false;
                 await SecureStorage.SetAsync("Identifier0", (e.SelectedItem as AccountItemB).AccountNumber.ToString());
                 UpdateInfo();
                 await Navigation.PushAsync(new PayNow0(), false);
@@ -233,8 +233,8 @@ namespace NorleNia
 
         private async void ViewBillLink(object sender, EventArgs e)
         {
-            ((VisualElement)popupAccountsView).IsVisible = true;
-            ((VisualElement)activityIndicator).IsVisible = true;
+            popupAccountsView.IsVisible = true;
+            activityIndicator.IsVisible = true;
             await SecureStorage.SetAsync("SoapAction", "getBillingHistory");
             ATSCallSelection();
         }
@@ -338,17 +338,17 @@ namespace NorleNia
                 // the account view.
                 if (await DisplayAlert("Breaker Check", "By submitting this outage you are stating you have checked your breakers prior to reporting an outage.  You understand that if the outage is caused by an issue on your side, fees could apply.  Submit Outage?", "Yes", "No"))
                 {
-                    ((VisualElement)popupAccountsView).IsVisible = true;
-                    ((VisualElement)activityIndicator).IsVisible = true;
-                    ((VisualElement)AccountA).IsVisible = false;
+                    popupAccountsView.IsVisible = true;
+                    activityIndicator.IsVisible = true;
+                    AccountA.IsVisible = false;
                     await SecureStorage.SetAsync("SoapAction", "reportOutage");
                     ATSCallSelection();
                 }
                 else
                 {
-                    ((VisualElement)popupAccountsView).IsVisible = false;
-                    ((VisualElement)activityIndicator).IsVisible = false;
-                    ((VisualElement)AccountA).IsVisible = true;
+                    popupAccountsView.IsVisible = false;
+                    activityIndicator.IsVisible = false;
+                    AccountA.IsVisible = true;
                     return;
                 }
 
@@ -394,7 +394,7 @@ namespace NorleNia
             await Navigation.PushAsync(new MenuPage(), false);
             // ToList copies the stack first, because removing pages while enumerating
             // NavigationStack itself would change the collection under the loop.
-            foreach (Page page in Navigation.NavigationStack.ToList<Page>())//remove the previous navigation pages from stack
+            foreach (Page page in Navigation.NavigationStack.ToList())//remove the previous navigation pages from stack
             {
                 Navigation.RemovePage(page);
             }
@@ -402,9 +402,9 @@ namespace NorleNia
 
         private async void OnPortal(object sender, EventArgs e)
         {
-            ((VisualElement)popupAccountsView).IsVisible = true;
-            ((VisualElement)activityIndicator).IsVisible = true;
-            ((VisualElement)AccountA).IsVisible = false;
+            popupAccountsView.IsVisible = true;
+            activityIndicator.IsVisible = true;
+            AccountA.IsVisible = false;
             await SecureStorage.SetAsync("SoapAction", "getOpenUsageURL");
             ATSCallSelection();
 
@@ -413,9 +413,9 @@ namespace NorleNia
 
         private async void OnDetails(object sender, EventArgs e)
         {
-            ((VisualElement)popupAccountsView).IsVisible = true;
-            ((VisualElement)activityIndicator).IsVisible = true;
-            ((VisualElement)AccountA).IsVisible = false;
+            popupAccountsView.IsVisible = true;
+            activityIndicator.IsVisible = true;
+            AccountA.IsVisible = false;
             // WebURL picks which login page CallvalidateOALogin opens once a session is returned.
             WebURL = "AccountManagement";
             await SecureStorage.SetAsync("SoapAction", "validateOALogin");
@@ -446,17 +446,17 @@ namespace NorleNia
             // from the response.
             if (callId != null)
             {
-                ((VisualElement)popupAccountsView).IsVisible = false;
-                ((VisualElement)activityIndicator).IsVisible = false;
-                ((VisualElement)AccountA).IsVisible = true;
+                popupAccountsView.IsVisible = false;
+                activityIndicator.IsVisible = false;
+                AccountA.IsVisible = true;
                 await DisplayAlert("Success", "Your outage has been reported!", "Ok");
 
             }
             else
             {
-                ((VisualElement)popupAccountsView).IsVisible = false;
-                ((VisualElement)activityIndicator).IsVisible = false;
-                ((VisualElement)AccountA).IsVisible = true;
+                popupAccountsView.IsVisible = false;
+                activityIndicator.IsVisible = false;
+                AccountA.IsVisible = true;
                 // The office number comes from SecureStorage, so the message still shows if it was
                 // never stored, just without a number.
                 string CompanyPhoneNumber1 = await SecureStorage.GetAsync("CompanyPhone1");
@@ -637,9 +637,9 @@ namespace NorleNia
                     }
                 }
 
-                ((VisualElement)popupAccountsView).IsVisible = false;
-                ((VisualElement)activityIndicator).IsVisible = false;
-                ((VisualElement)AccountA).IsVisible = true;
+                popupAccountsView.IsVisible = false;
+                activityIndicator.IsVisible = false;
+                AccountA.IsVisible = true;
                 await DisplayAlert("Alert", "There was a problem processing your request. Please check your network connection and try your request again", "Ok");
                 await Navigation.PushAsync(new MenuPage(), false);
                 // The menu is pushed first so that removing this page never leaves the navigation
@@ -649,9 +649,9 @@ namespace NorleNia
             catch (Exception r)
             {
                 await DisplayAlert("Alert", "There was a problem processing your request. Please check your network connection and try your request again", "Ok");
-                ((VisualElement)popupAccountsView).IsVisible = false;
-                ((VisualElement)activityIndicator).IsVisible = false;
-                ((VisualElement)AccountA).IsVisible = true;
+                popupAccountsView.IsVisible = false;
+                activityIndicator.IsVisible = false;
+                AccountA.IsVisible = true;
                 await Navigation.PushAsync(new MenuPage(), false);
                 Navigation.RemovePage(this);
             }
@@ -712,9 +712,9 @@ namespace NorleNia
                             CallreportOutage(content);
                             break;
                         default:
-                            ((VisualElement)popupAccountsView).IsVisible = false;
-                            ((VisualElement)activityIndicator).IsVisible = false;
-                            ((VisualElement)AccountA).IsVisible = true;
+                            popupAccountsView.IsVisible = false;
+                            activityIndicator.IsVisible = false;
+                            AccountA.IsVisible = true;
                             await DisplayAlert("Alert", "There was a problem processing your request. Please check your network connection and try your request again", "Ok");
                             await Navigation.PushAsync(new MenuPage(), false);
                             Navigation.RemovePage(this);
@@ -725,9 +725,9 @@ namespace NorleNia
                 catch (Exception r)
                 {
                     r.ToString();
-                    ((VisualElement)popupAccountsView).IsVisible = false;
-                    ((VisualElement)activityIndicator).IsVisible = false;
-                    ((VisualElement)AccountA).IsVisible = true;
+                    popupAccountsView.IsVisible = false;
+                    activityIndicator.IsVisible = false;
+                    AccountA.IsVisible = true;
                     await DisplayAlert("Alert", "There was a problem processing your request. Please check your network connection and try your request again", "Ok");
                     await Navigation.PushAsync(new MenuPage(), false);
                     Navigation.RemovePage(this);
@@ -771,9 +771,9 @@ namespace NorleNia
                 // is sent back to the menu.
                 if (string.IsNullOrEmpty(l)) 
                 {
-                    ((VisualElement)popupAccountsView).IsVisible = false;
-                    ((VisualElement)activityIndicator).IsVisible = false;
-                    ((VisualElement)AccountA).IsVisible = true;
+                    popupAccountsView.IsVisible = false;
+                    activityIndicator.IsVisible = false;
+                    AccountA.IsVisible = true;
                     await DisplayAlert("Alert", "There was a problem processing your request. Please check your network connection and try your request again", "Ok");
                     await Navigation.PushAsync(new MenuPage(), false);
                     Navigation.RemovePage(this);
@@ -783,9 +783,9 @@ namespace NorleNia
 
                 else if (WebURL == "Notifications") 
                 {
-                    ((VisualElement)popupAccountsView).IsVisible = false;
-                    ((VisualElement)activityIndicator).IsVisible = false;
-                    ((VisualElement)AccountA).IsVisible = true;
+                    popupAccountsView.IsVisible = false;
+                    activityIndicator.IsVisible = false;
+                    AccountA.IsVisible = true;
                     // The session value is appended directly after VarCode.NotificationURL, so
                     // that base URL must end where the session value belongs, followed by the
                     // account number parameter.
@@ -805,9 +805,9 @@ namespace NorleNia
                 }
                 else if (WebURL == "AccountManagement")
                 {
-                    ((VisualElement)popupAccountsView).IsVisible = false;
-                    ((VisualElement)activityIndicator).IsVisible = false;
-                    ((VisualElement)AccountA).IsVisible = true;
+                    popupAccountsView.IsVisible = false;
+                    activityIndicator.IsVisible = false;
+                    AccountA.IsVisible = true;
                     // Built the same way as the notification link, but on VarCode.LoginURL. The
                     // final else branch opens the same page for any other WebURL value.
                     string UserSite = VarCode.LoginURL + l + "&accountno=" + AccountNumber;
@@ -826,9 +826,9 @@ namespace NorleNia
                 }
                 else
                 {
-                    ((VisualElement)popupAccountsView).IsVisible = false;
-                    ((VisualElement)activityIndicator).IsVisible = false;
-                    ((VisualElement)AccountA).IsVisible = true;
+                    popupAccountsView.IsVisible = false;
+                    activityIndicator.IsVisible = false;
+                    AccountA.IsVisible = true;
                     string UserSite = VarCode.LoginURL + l + "&accountno=" + AccountNumber;
                     var UserSiteURI = new Uri(UserSite);
                     await SecureStorage.SetAsync("DialogEnabled", "1");
@@ -852,9 +852,9 @@ namespace NorleNia
             catch (XmlException lr)
             {
                 lr.ToString();
-                ((VisualElement)popupAccountsView).IsVisible = false;
-                ((VisualElement)activityIndicator).IsVisible = false;
-                ((VisualElement)AccountA).IsVisible = true;
+                popupAccountsView.IsVisible = false;
+                activityIndicator.IsVisible = false;
+                AccountA.IsVisible = true;
                 await DisplayAlert("Alert", "There was a problem processing your request. Please check your network connection and try your request again", "Ok");
                 await Navigation.PushAsync(new MenuPage(), false);
                 Navigation.RemovePage(this);
@@ -895,17 +895,17 @@ namespace NorleNia
                 // error.
                 if (string.IsNullOrEmpty(l))
                 {
-                    ((VisualElement)popupAccountsView).IsVisible = false;
-                    ((VisualElement)activityIndicator).IsVisible = false;
-                    ((VisualElement)AccountA).IsVisible = true;
+                    popupAccountsView.IsVisible = false;
+                    activityIndicator.IsVisible = false;
+                    AccountA.IsVisible = true;
                     await DisplayAlert("Alert", "New feature available soon that will provide you with more information regarding your usage!", "Ok");
                     content = null;
                 }
                 else
                 {
-                    ((VisualElement)popupAccountsView).IsVisible = false;
-                    ((VisualElement)activityIndicator).IsVisible = false;
-                    ((VisualElement)AccountA).IsVisible = true;
+                    popupAccountsView.IsVisible = false;
+                    activityIndicator.IsVisible = false;
+                    AccountA.IsVisible = true;
                     // The returned text is used as an absolute URI as is. A relative or malformed
                     // value makes the Uri constructor throw UriFormatException, which the
                     // XmlException catch does not handle.
@@ -926,9 +926,9 @@ namespace NorleNia
             catch (XmlException r)
             {
                 r.ToString();
-                ((VisualElement)popupAccountsView).IsVisible = false;
-                ((VisualElement)activityIndicator).IsVisible = false;
-                ((VisualElement)AccountA).IsVisible = true;
+                popupAccountsView.IsVisible = false;
+                activityIndicator.IsVisible = false;
+                AccountA.IsVisible = true;
                 await DisplayAlert("Alert", "New feature available soon that will provide you with more information regarding your usage!", "Ok");
                 content = null;
             }
@@ -981,9 +981,9 @@ namespace NorleNia
             {
                 r.ToString();
                 content = null;
-                ((VisualElement)popupAccountsView).IsVisible = false;
-                ((VisualElement)activityIndicator).IsVisible = false;
-                ((VisualElement)AccountA).IsVisible = true;
+                popupAccountsView.IsVisible = false;
+                activityIndicator.IsVisible = false;
+                AccountA.IsVisible = true;
                 await DisplayAlert("Error", "No Bill Files Found.  Please Try Your Request Again Later!", "Ok");
             }
 
@@ -1001,15 +1001,15 @@ namespace NorleNia
             // An empty Bill list means no BILLVIEWURL was found for this request.
             if (Bill == null || !Bill.Any())
             {
-                ((VisualElement)popupAccountsView).IsVisible = false;
-                ((VisualElement)activityIndicator).IsVisible = false;
-                ((VisualElement)AccountA).IsVisible = true;
+                popupAccountsView.IsVisible = false;
+                activityIndicator.IsVisible = false;
+                AccountA.IsVisible = true;
                 await DisplayAlert("Error", "No Bill Files Found.  Please Try Your Request Again Later!", "Ok");
             }
             else
             {
-                ((VisualElement)popupAccountsView).IsVisible = false;
-                ((VisualElement)activityIndicator).IsVisible = false;
+                popupAccountsView.IsVisible = false;
+                activityIndicator.IsVisible = false;
                 string PartA = VarCode.BaseUrl;
                 string PartB =  Bill[0].ToString();
 
@@ -1061,12 +1061,12 @@ namespace NorleNia
             // cleared and the menu becomes the only page.
             if (string.IsNullOrEmpty(TotalAmount))
             {
-                ((VisualElement)popupAccountsView).IsVisible = false;
-                ((VisualElement)activityIndicator).IsVisible = false;
-                ((VisualElement)AccountA).IsVisible = true;
+                popupAccountsView.IsVisible = false;
+                activityIndicator.IsVisible = false;
+                AccountA.IsVisible = true;
                 await DisplayAlert("Alert", "There was a problem processing your request. Please check your network connection and try your request again", "Ok");
                 await Navigation.PushAsync(new MenuPage(), false);
-                foreach (Page page in Navigation.NavigationStack.ToList<Page>())//remove the previous navigation pages from stack
+                foreach (Page page in Navigation.NavigationStack.ToList())//remove the previous navigation pages from stack
                 {
                     Navigation.RemovePage(page);
                 }
@@ -1074,9 +1074,9 @@ namespace NorleNia
             else if (!string.IsNullOrEmpty(AccountView.WasSelected) && AccountView.WasSelected == "PayNow")
             {
                 AccountView.WasSelected = null;
-                ((VisualElement)popupAccountsView).IsVisible = false;
-                ((VisualElement)activityIndicator).IsVisible = false;
-                ((VisualElement)AccountA).IsVisible = true;
+                popupAccountsView.IsVisible = false;
+                activityIndicator.IsVisible = false;
+                AccountA.IsVisible = true;
                 // A new view model is bound so the page reads the static fields just filled in by
                 // CallaccountDetails.
                 BindingContext = new AccountsViewModelA();
@@ -1084,9 +1084,9 @@ namespace NorleNia
             }
             else
             {
-                ((VisualElement)popupAccountsView).IsVisible = false;
-                ((VisualElement)activityIndicator).IsVisible = false;
-                ((VisualElement)AccountA).IsVisible = true;
+                popupAccountsView.IsVisible = false;
+                activityIndicator.IsVisible = false;
+                AccountA.IsVisible = true;
                 BindingContext = new AccountsViewModelA();
                 // "Null" is a sentinel string, not a null reference. The past-due alert appears
                 // only when no account-list action is in progress.
@@ -1117,12 +1117,12 @@ namespace NorleNia
             // with the stack cleared.
             if (Month == null || !Month.Any())
             {
-                ((VisualElement)popupAccountsView).IsVisible = false;
-                ((VisualElement)activityIndicator).IsVisible = false;
-                ((VisualElement)AccountA).IsVisible = true;
+                popupAccountsView.IsVisible = false;
+                activityIndicator.IsVisible = false;
+                AccountA.IsVisible = true;
                 await DisplayAlert("Alert", "There was a problem processing your request. Please check your network connection and try your request again", "Ok");
                 await Navigation.PushAsync(new MenuPage(), false);
-                foreach (Page page in Navigation.NavigationStack.ToList<Page>())//remove the previous navigation pages from stack
+                foreach (Page page in Navigation.NavigationStack.ToList())//remove the previous navigation pages from stack
                 {
                     Navigation.RemovePage(page);
                 }
@@ -1172,12 +1172,12 @@ namespace NorleNia
                 if (string.IsNullOrEmpty(has) || has != "FALSE")
                 {
                     content = null;
-                    ((VisualElement)popupAccountsView).IsVisible = false;
-                    ((VisualElement)activityIndicator).IsVisible = false;
-                    ((VisualElement)AccountA).IsVisible = true;
+                    popupAccountsView.IsVisible = false;
+                    activityIndicator.IsVisible = false;
+                    AccountA.IsVisible = true;
                     await DisplayAlert("Error", "Our servers are currently under maintenance!  Please try checking your account information again in a few minutes.", "Ok");
                     await Navigation.PushAsync(new MenuPage(), false);
-                    foreach (Page page in Navigation.NavigationStack.ToList<Page>())//remove the previous navigation pages from stack
+                    foreach (Page page in Navigation.NavigationStack.ToList())//remove the previous navigation pages from stack
                     {
                         Navigation.RemovePage(page);
                     }
@@ -1195,12 +1195,12 @@ namespace NorleNia
             {
                 r.ToString();
                 content = null;
-                ((VisualElement)popupAccountsView).IsVisible = false;
-                ((VisualElement)activityIndicator).IsVisible = false;
-                ((VisualElement)AccountA).IsVisible = true;
+                popupAccountsView.IsVisible = false;
+                activityIndicator.IsVisible = false;
+                AccountA.IsVisible = true;
                 await DisplayAlert("Error", "Our servers are currently under maintenance!  Please try checking your account information again in a few minutes.", "Ok");
                 await Navigation.PushAsync(new MenuPage(), false);
-                foreach (Page page in Navigation.NavigationStack.ToList<Page>())//remove the previous navigation pages from stack
+                foreach (Page page in Navigation.NavigationStack.ToList())//remove the previous navigation pages from stack
                 {
                     Navigation.RemovePage(page);
                 }
@@ -1236,8 +1236,8 @@ namespace NorleNia
 
 
 
-                ((VisualElement)popupAccountsView).IsVisible = true;
-                ((VisualElement)activityIndicator).IsVisible = true;
+                popupAccountsView.IsVisible = true;
+                activityIndicator.IsVisible = true;
                 // Shows the success or error alert based on callId.
                 OutageReturn();
                 return;
@@ -1291,18 +1291,18 @@ namespace NorleNia
                 }
                 else
                 {
-                    ((VisualElement)popupAccountsView).IsVisible = false;
-                    ((VisualElement)activityIndicator).IsVisible = false;
-                    ((VisualElement)AccountA).IsVisible = true;
+                    popupAccountsView.IsVisible = false;
+                    activityIndicator.IsVisible = false;
+                    AccountA.IsVisible = true;
                     await DisplayAlert("Error", "There was a problem reporting your outage!  Please contact our office in order to report your outage", "Ok");
                 }
             }
             catch (Exception r)
             {
                 r.ToString();
-                ((VisualElement)popupAccountsView).IsVisible = false;
-                ((VisualElement)activityIndicator).IsVisible = false;
-                ((VisualElement)AccountA).IsVisible = true;
+                popupAccountsView.IsVisible = false;
+                activityIndicator.IsVisible = false;
+                AccountA.IsVisible = true;
                 await DisplayAlert("Error", "There was a problem reporting your outage!  Please contact our office in order to report your outage", "Ok");
             }
         }
@@ -1341,9 +1341,9 @@ namespace NorleNia
                     }
                     else
                     {
-                        ((VisualElement)popupAccountsView).IsVisible = false;
-                        ((VisualElement)activityIndicator).IsVisible = false;
-                        ((VisualElement)AccountA).IsVisible = true;
+                        popupAccountsView.IsVisible = false;
+                        activityIndicator.IsVisible = false;
+                        AccountA.IsVisible = true;
                         await DisplayAlert("Error", "There was a problem reporting your outage!  Please contact our office in order to report your outage", "Ok");
                         httpClient.Dispose();
                         content = null;
@@ -1352,9 +1352,9 @@ namespace NorleNia
                 catch (Exception r)
                 {
                     r.ToString();
-                    ((VisualElement)popupAccountsView).IsVisible = false;
-                    ((VisualElement)activityIndicator).IsVisible = false;
-                    ((VisualElement)AccountA).IsVisible = true;
+                    popupAccountsView.IsVisible = false;
+                    activityIndicator.IsVisible = false;
+                    AccountA.IsVisible = true;
                     await DisplayAlert("Error", "There was a problem reporting your outage!  Please contact our office in order to report your outage", "Ok");
                     httpClient.Dispose();
                     content = null;
