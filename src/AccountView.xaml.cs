@@ -474,9 +474,8 @@ namespace NorleNia
 
 
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    ex.ToString();
                     this.popupActivityView.IsVisible = false;
                     this.activityIndicator.IsVisible = false;
                     await DisplayAlert("Error", "There was a problem reporting your outage!  Please contact our office in order to report your outage", "Ok");
@@ -531,7 +530,7 @@ namespace NorleNia
 
                 OutageReturn();
             }
-            catch (XmlException xex)
+            catch (XmlException)
             {
                 // Any parse failure counts as unreported, so the member is sent the fallback
                 // message with the office phone.
@@ -609,9 +608,8 @@ namespace NorleNia
                         Navigation.RemovePage(page);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                ex.ToString();
                 this.popupActivityView.IsVisible = false;
                 this.activityIndicator.IsVisible = false;
                 await DisplayAlert("Error", "There was a problem reporting your outage!  Please contact our office in order to report your outage", "Ok");
@@ -691,9 +689,8 @@ namespace NorleNia
 
 
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    ex.ToString();
                     this.popupActivityView.IsVisible = false;
                     this.activityIndicator.IsVisible = false;
                     await DisplayAlert("Error", "There was a problem reporting your outage!  Please contact our office in order to report your outage", "Ok");
@@ -739,7 +736,7 @@ namespace NorleNia
                 }
                 OutageReturn();
             }
-            catch (XmlException xex)
+            catch (XmlException)
             {
                 content = null;
 

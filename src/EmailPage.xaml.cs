@@ -66,9 +66,8 @@ namespace NorleNia
                         messageId = pair.Value.ToString();
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    ex.ToString();
                     messageId = null;
                 }
             }

@@ -133,9 +133,8 @@ namespace NorleNia
                             break;
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
-                    e.ToString();
                     await DisplayAlert("Alert", "There was a problem processing your request. Please check your network connection and try your request again", "Ok");
                     await StartOver(new MainPage());
                     content = null;

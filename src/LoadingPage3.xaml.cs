@@ -337,10 +337,9 @@ namespace NorleNia {
                     }
                    
 
-                }catch (Exception e)
+                }catch (Exception)
                 {
 
-                    _ = e.ToString();
                     await DisplayAlert("Alert", "There was a problem processing your request. Please check your network connection and try your request again", "Ok");
                     await Navigation.PushAsync(new MenuPage(), false);
                     // Clear the navigation stack
@@ -405,10 +404,9 @@ namespace NorleNia {
                 content = null;
                 MaintReturn();
             }
-            catch (System.Xml.XmlException e)
+            catch (System.Xml.XmlException)
             {
 
-                _ = e;
                 content = null;
 
 
@@ -665,10 +663,9 @@ namespace NorleNia {
                 content = null;
 
             }
-            catch (Exception e)
+            catch (Exception)
             {
 
-                _ = e;
                 content = null;
 
                 await DisplayAlert("Alert", "There was a problem processing your request. Please check your network connection and try your request again", "Ok");

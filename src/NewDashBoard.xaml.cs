@@ -646,7 +646,7 @@ namespace NorleNia
                 // stack empty.
                 Navigation.RemovePage(this);
             }
-            catch (Exception r)
+            catch (Exception)
             {
                 await DisplayAlert("Alert", "There was a problem processing your request. Please check your network connection and try your request again", "Ok");
                 popupAccountsView.IsVisible = false;
@@ -722,9 +722,8 @@ namespace NorleNia
                             break;
                     }
                 }
-                catch (Exception r)
+                catch (Exception)
                 {
-                    r.ToString();
                     popupAccountsView.IsVisible = false;
                     activityIndicator.IsVisible = false;
                     AccountA.IsVisible = true;
@@ -849,9 +848,8 @@ namespace NorleNia
 
                     return;
             }
-            catch (XmlException lr)
+            catch (XmlException)
             {
-                lr.ToString();
                 popupAccountsView.IsVisible = false;
                 activityIndicator.IsVisible = false;
                 AccountA.IsVisible = true;
@@ -923,9 +921,8 @@ namespace NorleNia
                     
                 return;
             }
-            catch (XmlException r)
+            catch (XmlException)
             {
-                r.ToString();
                 popupAccountsView.IsVisible = false;
                 activityIndicator.IsVisible = false;
                 AccountA.IsVisible = true;
@@ -977,9 +974,8 @@ namespace NorleNia
                 content = null;
                 UserCheckReturn();
             }
-            catch (XmlException r)
+            catch (XmlException)
             {
-                r.ToString();
                 content = null;
                 popupAccountsView.IsVisible = false;
                 activityIndicator.IsVisible = false;
@@ -1191,9 +1187,8 @@ namespace NorleNia
                     MaintReturn();
                 }
             }
-            catch (XmlException r)
+            catch (XmlException)
             {
-                r.ToString();
                 content = null;
                 popupAccountsView.IsVisible = false;
                 activityIndicator.IsVisible = false;
@@ -1242,9 +1237,8 @@ namespace NorleNia
                 OutageReturn();
                 return;
             }
-            catch (XmlException r)
+            catch (XmlException)
             {
-                r.ToString();
                 callId = null;
                 content = null;
                 OutageReturn();
@@ -1297,9 +1291,8 @@ namespace NorleNia
                     await DisplayAlert("Error", "There was a problem reporting your outage!  Please contact our office in order to report your outage", "Ok");
                 }
             }
-            catch (Exception r)
+            catch (Exception)
             {
-                r.ToString();
                 popupAccountsView.IsVisible = false;
                 activityIndicator.IsVisible = false;
                 AccountA.IsVisible = true;
@@ -1349,9 +1342,8 @@ namespace NorleNia
                         content = null;
                     }
                 }
-                catch (Exception r)
+                catch (Exception)
                 {
-                    r.ToString();
                     popupAccountsView.IsVisible = false;
                     activityIndicator.IsVisible = false;
                     AccountA.IsVisible = true;
@@ -1386,7 +1378,7 @@ namespace NorleNia
 
                 OutageReturn();
             }
-            catch (XmlException r)
+            catch (XmlException)
             {
                 content = null;
                 OutageReturn();
@@ -1479,7 +1471,7 @@ namespace NorleNia
                 }
 
             }
-            catch (XmlException r)
+            catch (XmlException)
             {
                 // On malformed usage XML, whatever months were already parsed are kept and the
                 // rest are padded to 12.
@@ -1846,9 +1838,8 @@ namespace NorleNia
                 }
 
             }
-            catch (XmlException r)
+            catch (XmlException)
             {
-                r.ToString();
                 content = null;
 
             }

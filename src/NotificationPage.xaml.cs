@@ -56,9 +56,8 @@ namespace NorleNia
                             break;
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
-                    e.ToString();
                     session = null;
                 }
             }

@@ -323,7 +323,7 @@ namespace NorleNia
                     client.Dispose();
 
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     await DisplayAlert("Error", "There was an issue connecting to the payment processor.  Please try your payment again in a few minutes.", "Ok");
                     await Navigation.PushAsync(new MenuPage(), false);
@@ -390,7 +390,7 @@ namespace NorleNia
                 }
             }
 
-            catch (JsonReaderException e)
+            catch (JsonReaderException)
             {
                 popupActivityView.IsVisible = false;
                 activityIndicator.IsVisible = false;

@@ -91,9 +91,8 @@ namespace NorleNia
                             break;
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    ex.ToString();
                     callId = null;
                 }
             }

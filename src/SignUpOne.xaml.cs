@@ -218,9 +218,8 @@ namespace NorleNia
                         contentsreturn = null;
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
-                    e.ToString();
                     popupActivityView.IsVisible = false;
                     activityIndicator.IsVisible = false;
                     await DisplayAlert("Alert", "There was a problem processing your request. Please check your network connection and try your request again", "Ok");

@@ -248,9 +248,8 @@ namespace NorleNia
                         contentsreturn = null;
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
-                    e.ToString();
                     popupActivityView.IsVisible = false;
                     activityIndicator.IsVisible = false;
                     await DisplayAlert("Alert", "There was a problem processing your request. Please check your network connection and try your request again", "Ok");
@@ -296,9 +295,8 @@ namespace NorleNia
                 RegisterOAUserReturn();
 
             }
-            catch (XmlException f)
+            catch (XmlException)
             {
-                f.ToString();
                 // An XmlException forces Status to "Failed", so an unreadable reply is reported as
                 // a failed registration and not as success.
                 await SecureStorage.SetAsync("Status", "Failed");
