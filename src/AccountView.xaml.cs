@@ -99,7 +99,7 @@ namespace NorleNia
         {
             // The tapped row's label text is the account number; every later page reads the chosen
             // account from SecureStorage key "Identifier0", not from a parameter.
-            string AccountNumber = ((StackLayout)sender).FindByName<Label>("AccountSelected").Text.ToString();
+            string AccountNumber = ((StackLayout)sender).FindByName<Label>("AccountSelected").Text;
             await SecureStorage.SetAsync("Identifier0", AccountNumber);
             await Navigation.PushAsync(new NewDashBoard(), false);
         }
@@ -107,14 +107,14 @@ namespace NorleNia
         {
             // The button sits two levels below the row layout that holds the "AccountSelected"
             // label; changing the XAML nesting breaks this lookup.
-            string AccountNumber = ((Button)sender).Parent.Parent.FindByName<Label>("AccountSelected").Text.ToString();
+            string AccountNumber = ((Button)sender).Parent.Parent.FindByName<Label>("AccountSelected").Text;
             await SecureStorage.SetAsync("Identifier0", AccountNumber);
             await Navigation.PushAsync(new NewDashBoard(), false);
         }
 
         async void OnPay(object sender, EventArgs e)
         {
-            string AccountNumber = ((Button)sender).Parent.Parent.FindByName<Label>("AccountSelected").Text.ToString();
+            string AccountNumber = ((Button)sender).Parent.Parent.FindByName<Label>("AccountSelected").Text;
             await SecureStorage.SetAsync("Identifier0", AccountNumber);
             // Must be set before the push so the dashboard sees "PayNow" when it loads.
             WasSelected = "PayNow";
@@ -137,7 +137,7 @@ namespace NorleNia
 
 
 
-                string AccountNumber = ((Button)sender).Parent.Parent.FindByName<Label>("AccountSelected").Text.ToString();
+                string AccountNumber = ((Button)sender).Parent.Parent.FindByName<Label>("AccountSelected").Text;
                 await SecureStorage.SetAsync("Identifier0", AccountNumber);
                 // The returned text is the chosen label, "Cancel", or null when the sheet is
                 // dismissed; null reaches OnSubmit, which shows the "pick a problem" alert.
@@ -147,7 +147,7 @@ namespace NorleNia
                 // previous value. With duplicate labels the last match wins.
                 for (int i = 0; i <= VarCode.OutageLabel.Count - 1; i++)
                 {
-                    if (Helpers.VarCode.OutageLabel[i].ToString() == OutageString)
+                    if (Helpers.VarCode.OutageLabel[i] == OutageString)
                     {
                         OutageProblem = i;
 
@@ -226,7 +226,7 @@ namespace NorleNia
         }
         async void OnSelection(object sender, SelectedItemChangedEventArgs e)
         {
-            await SecureStorage.SetAsync("Identifier0", (e.SelectedItem as AccountItemC).AccountNumber.ToString());
+            await SecureStorage.SetAsync("Identifier0", (e.SelectedItem as AccountItemC).AccountNumber);
             await Navigation.PushAsync(new NewDashBoard(), false);
         }
 

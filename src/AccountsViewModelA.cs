@@ -116,18 +116,18 @@ namespace NorleNia
             // This is the data for the single profile view
             NewsA.Add(new AccountItemA
             {
-                Status = LoadingPage1.completePhoneNumberList[indexnumber].ToString(),
-                AccountType = $"Account Type:  {(LoadingPage1.accountTypeList[indexnumber]).ToString()}",
-                Meter = $"Meter Number:  {(LoadingPage1.meterNumberList[indexnumber]).ToString()}",
-                AccountNumber = LoadingPage1.accounts[indexnumber].ToString(),
-                AccountAddress = LoadingPage1.completeAddressList[indexnumber].ToString(),
-                ServiceType = (LoadingPage1.servicetypeList[indexnumber]).ToString(),
-                DueDate = $"Due Date:  {(NewDashBoard.DueDate).ToString()}",
-                TotalDue = $"Total Balance:  {(NewDashBoard.TotalAmount).ToString()}",
+                Status = LoadingPage1.completePhoneNumberList[indexnumber],
+                AccountType = $"Account Type:  {LoadingPage1.accountTypeList[indexnumber]}",
+                Meter = $"Meter Number:  {LoadingPage1.meterNumberList[indexnumber]}",
+                AccountNumber = LoadingPage1.accounts[indexnumber],
+                AccountAddress = LoadingPage1.completeAddressList[indexnumber],
+                ServiceType = LoadingPage1.servicetypeList[indexnumber],
+                DueDate = $"Due Date:  {NewDashBoard.DueDate}",
+                TotalDue = $"Total Balance:  {NewDashBoard.TotalAmount}",
                 StatusText = $"Last Payment Date:  {NewDashBoard.PaymentDate}",
                 StatusAmount = $"Last Payment:  ${NewDashBoard.LastPayment}",
-                Name = $"{(LoadingPage1.FirstNameList[indexnumber]).ToString()} {(LoadingPage1.LastNameList[indexnumber]).ToString()}",
-                Phone = LoadingPage1.completePhoneNumberList[indexnumber].ToString(),
+                Name = $"{LoadingPage1.FirstNameList[indexnumber]} {LoadingPage1.LastNameList[indexnumber]}",
+                Phone = LoadingPage1.completePhoneNumberList[indexnumber],
                 BillVisible = BillEnabledValue,
                 ChartVisible = ChartViewable,
                 ChartData = Chart1,
@@ -142,12 +142,12 @@ namespace NorleNia
             {
                 NewsB.Add(new AccountItemB
                 {
-                    Status = LoadingPage1.completePhoneNumberList[i].ToString(),
-                    AccountType = $"Account Type{Environment.NewLine}{(LoadingPage1.accountTypeList[i]).ToString()}",
-                    Meter = $"Meter Number{Environment.NewLine}{(LoadingPage1.meterNumberList[i]).ToString()}",
-                    AccountNumber = LoadingPage1.accounts[i].ToString(),
-                    AccountAddress = LoadingPage1.completeAddressList[i].ToString(),
-                    ServiceType = (LoadingPage1.servicetypeList[i]).ToString(),
+                    Status = LoadingPage1.completePhoneNumberList[i],
+                    AccountType = $"Account Type{Environment.NewLine}{LoadingPage1.accountTypeList[i]}",
+                    Meter = $"Meter Number{Environment.NewLine}{LoadingPage1.meterNumberList[i]}",
+                    AccountNumber = LoadingPage1.accounts[i],
+                    AccountAddress = LoadingPage1.completeAddressList[i],
+                    ServiceType = LoadingPage1.servicetypeList[i],
                 });
             }
 

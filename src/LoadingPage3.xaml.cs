@@ -437,7 +437,7 @@ namespace NorleNia {
 
                     if ((xmlReader.Name.Equals("AllowIVRCutoffPayment")) && (xmlReader.NodeType == XmlNodeType.Element))
                     {
-                        AllowIVRCutoffPayment = xmlReader.ReadString().ToString();
+                        AllowIVRCutoffPayment = xmlReader.ReadString();
 
                     }
                     if ((xmlReader.Name.Equals("draftFlag")) && (xmlReader.NodeType == XmlNodeType.Element))
@@ -446,31 +446,31 @@ namespace NorleNia {
                     }
                     if ((xmlReader.Name.Equals("disconnectFlag")) && (xmlReader.NodeType == XmlNodeType.Element))
                     {
-                        disconnectFlag = xmlReader.ReadString().ToString();
+                        disconnectFlag = xmlReader.ReadString();
                         disconnectFlagYN = disconnectFlag;
                        
 
                     }
                     if ((xmlReader.Name.Equals("delinquentFlag")) && (xmlReader.NodeType == XmlNodeType.Element))
                     {
-                        delinquentFlag = xmlReader.ReadString().ToString();
+                        delinquentFlag = xmlReader.ReadString();
 
                     }
                     if ((xmlReader.Name.Equals("cutoffListFlag")) && (xmlReader.NodeType == XmlNodeType.Element))
                     {
-                        cutoffListYN = xmlReader.ReadString().ToString();
+                        cutoffListYN = xmlReader.ReadString();
 
                     }
 
                     if ((xmlReader.Name.Equals("balance")) && (xmlReader.NodeType == XmlNodeType.Element))
                     {
-                        d = Decimal.Parse(xmlReader.ReadString().ToString(), NumberStyles.Currency);
+                        d = Decimal.Parse(xmlReader.ReadString(), NumberStyles.Currency);
                         Balance = d.ToString("0.00");
                     }
 
                     if ((xmlReader.Name.Equals("pastDueAmount")) && (xmlReader.NodeType == XmlNodeType.Element))
                     {
-                        g = Decimal.Parse(xmlReader.ReadString().ToString(), NumberStyles.Currency);
+                        g = Decimal.Parse(xmlReader.ReadString(), NumberStyles.Currency);
                         PastDueAmount = g.ToString("0.00");
 
                         if (d == g)
@@ -489,24 +489,24 @@ namespace NorleNia {
                     }
                     if ((xmlReader.Name.Equals("lastBillDueDate")) && (xmlReader.NodeType == XmlNodeType.Element))
                     {
-                        DueDate = xmlReader.ReadString().ToString();
+                        DueDate = xmlReader.ReadString();
                         DueDate = dateFormatter(DueDate);
                     }
                     if ((xmlReader.Name.Equals("lastPaymentAmount")) && (xmlReader.NodeType == XmlNodeType.Element))
                     {
-                        LastPayment = Decimal.Parse(xmlReader.ReadString().ToString(), NumberStyles.Currency).ToString("0.00");
+                        LastPayment = Decimal.Parse(xmlReader.ReadString(), NumberStyles.Currency).ToString("0.00");
 
                     }
 
                     if ((xmlReader.Name.Equals("lastPaymentDate")) && (xmlReader.NodeType == XmlNodeType.Element))
                     {
-                        PaymentDate = xmlReader.ReadString().ToString();
+                        PaymentDate = xmlReader.ReadString();
                         PaymentDate = dateFormatter(PaymentDate);
 
                     }
                     if ((xmlReader.Name.Equals("PotentialCutoffDate")) && (xmlReader.NodeType == XmlNodeType.Element))
                     {
-                        CODate = xmlReader.ReadString().ToString();
+                        CODate = xmlReader.ReadString();
                         CODate = dateFormatter(CODate);
 
                     }
@@ -515,7 +515,7 @@ namespace NorleNia {
                     if ((xmlReader.Name.Equals("isPrepaidYN")) && (xmlReader.NodeType == XmlNodeType.Element))
                     {
 
-                        IsPrepaid = xmlReader.ReadString().ToString();
+                        IsPrepaid = xmlReader.ReadString();
 
                         isPrepaidYN = IsPrepaid;
 
@@ -523,7 +523,7 @@ namespace NorleNia {
                     if ((xmlReader.Name.Equals("prepaidBalance")) && (xmlReader.NodeType == XmlNodeType.Element))
                     {
 
-                        PrepaidBalance = Decimal.Parse(xmlReader.ReadString().ToString(), NumberStyles.Currency).ToString("0.00");
+                        PrepaidBalance = Decimal.Parse(xmlReader.ReadString(), NumberStyles.Currency).ToString("0.00");
 
                         prepaidBalanceDEC = PrepaidBalance;
 
@@ -542,20 +542,20 @@ namespace NorleNia {
 
                     {
 
-                        timeExtensionEligibleYN = xmlReader.ReadString().ToString();
+                        timeExtensionEligibleYN = xmlReader.ReadString();
 
                     }
 
                     if ((xmlReader.Name.Equals("ssn")) && (xmlReader.NodeType == XmlNodeType.Element))
                     {
 
-                        LastFourOfssn = xmlReader.ReadString().ToString();
+                        LastFourOfssn = xmlReader.ReadString();
 
                     }
                     if ((xmlReader.Name.Equals("minPrepayPaymentAmount")) && (xmlReader.NodeType == XmlNodeType.Element))
                     {
 
-                        minPrepayPaymentAmountDEC = xmlReader.ReadString().ToString();
+                        minPrepayPaymentAmountDEC = xmlReader.ReadString();
 
                     }
                     //cut-Off fields
@@ -564,25 +564,25 @@ namespace NorleNia {
                     if ((xmlReader.Name.Equals("CutoffAmount")) && (xmlReader.NodeType == XmlNodeType.Element))
                     {
 
-                        cutOffAmountDEC = xmlReader.ReadString().ToString();
+                        cutOffAmountDEC = xmlReader.ReadString();
 
                     }
                     if ((xmlReader.Name.Equals("reconnectFee")) && (xmlReader.NodeType == XmlNodeType.Element))
                     {
 
-                        reconnectFeeDEC = xmlReader.ReadString().ToString();
+                        reconnectFeeDEC = xmlReader.ReadString();
 
                     }
                     if ((xmlReader.Name.Equals("reconnectTotal")) && (xmlReader.NodeType == XmlNodeType.Element))
                     {
 
-                        reconnectTotalFeeDEC = xmlReader.ReadString().ToString();
+                        reconnectTotalFeeDEC = xmlReader.ReadString();
 
                     }
                     if ((xmlReader.Name.Equals("NoMoreChecks")) && (xmlReader.NodeType == XmlNodeType.Element))
                     {
 
-                        echecksYN = xmlReader.ReadString().ToString();
+                        echecksYN = xmlReader.ReadString();
 
                     }
 

@@ -179,7 +179,7 @@ namespace NorleNia
             // dashboard for the tapped account, and the other values open a page for it.
             if (NewDashBoard.WasSelected == "Account")
             {
-                await SecureStorage.SetAsync("Identifier0", (e.SelectedItem as AccountItemB).AccountNumber.ToString());
+                await SecureStorage.SetAsync("Identifier0", (e.SelectedItem as AccountItemB).AccountNumber);
                 Device.BeginInvokeOnMainThread(async () =>
                 {
                     activityIndicator.IsVisible = true;
@@ -200,7 +200,7 @@ namespace NorleNia
                 activityIndicator.IsVisible = false;
                 // The account must be stored before UpdateInfo and the pushed page read
                 // Identifier0.
-                await SecureStorage.SetAsync("Identifier0", (e.SelectedItem as AccountItemB).AccountNumber.ToString());
+                await SecureStorage.SetAsync("Identifier0", (e.SelectedItem as AccountItemB).AccountNumber);
                 UpdateInfo();
                 await Navigation.PushAsync(new ReportOutage(), false);
                 ((ListView)sender).SelectedItem = null;
@@ -211,7 +211,7 @@ namespace NorleNia
             {
                 popupAccountsView.IsVisible = false;
                 activityIndicator.IsVisible = false;
-                await SecureStorage.SetAsync("Identifier0", (e.SelectedItem as AccountItemB).AccountNumber.ToString());
+                await SecureStorage.SetAsync("Identifier0", (e.SelectedItem as AccountItemB).AccountNumber);
                 UpdateInfo();
                 await Navigation.PushAsync(new SOPage(), false);
                 ((ListView)sender).SelectedItem = null;
@@ -223,7 +223,7 @@ namespace NorleNia
             {
                 popupAccountsView.IsVisible = false;
                 activityIndicator.IsVisible = false;
-                await SecureStorage.SetAsync("Identifier0", (e.SelectedItem as AccountItemB).AccountNumber.ToString());
+                await SecureStorage.SetAsync("Identifier0", (e.SelectedItem as AccountItemB).AccountNumber);
                 UpdateInfo();
                 await Navigation.PushAsync(new PayNow0(), false);
                 ((ListView)sender).SelectedItem = null;
@@ -309,7 +309,7 @@ namespace NorleNia
                 // repeat, the last match wins.
                 for (int i = 0; i <= VarCode.OutageLabel.Count - 1; i++)
                 {
-                    if (VarCode.OutageLabel[i].ToString() == OutageString)
+                    if (VarCode.OutageLabel[i] == OutageString)
                     {
                         OutageProblem = i;
                     }
@@ -1007,7 +1007,7 @@ namespace NorleNia
                 popupAccountsView.IsVisible = false;
                 activityIndicator.IsVisible = false;
                 string PartA = VarCode.BaseUrl;
-                string PartB =  Bill[0].ToString();
+                string PartB =  Bill[0];
 
 
 
@@ -1819,7 +1819,7 @@ namespace NorleNia
 
                 // Checks the affected count for emptiness, but the wording of the message is
                 // chosen from outageCount. The "1" case uses the singular form.
-                if (string.IsNullOrEmpty(outageAffected.ToString()))
+                if (string.IsNullOrEmpty(outageAffected))
                 {
                     await DisplayAlert("Outage Update", "There are currently no reported outages!", "Ok");
                     content = null;

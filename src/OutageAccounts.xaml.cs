@@ -25,7 +25,7 @@ namespace NorleNia
                 //nothing has been selected yet.
                 return;
             }
-            await SecureStorage.SetAsync("Identifier0", (e.SelectedItem as OutageItem).AccountNumber.ToString());
+            await SecureStorage.SetAsync("Identifier0", (e.SelectedItem as OutageItem).AccountNumber);
 
             // Cleared after navigating so tapping the same account again still fires.
             await Navigation.PushAsync(new ReportOutage(), false);

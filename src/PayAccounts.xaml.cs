@@ -30,7 +30,7 @@ namespace NorleNia
 				return;
 			}
 				
-			await SecureStorage.SetAsync("Identifier0", (e.SelectedItem as PayItem).AccountNumber.ToString()); //this is a pass through variable
+			await SecureStorage.SetAsync("Identifier0", (e.SelectedItem as PayItem).AccountNumber); //this is a pass through variable
 			// The selection is cleared only after the push completes, so the same account can be
 			// tapped again.
 			await Navigation.PushAsync(new LoadingPage3(), animated: false);

@@ -89,9 +89,9 @@ namespace NorleNia
                 return;
             }
 
-            else if (NewDashBoard.isPrepaidYN.ToString() == "Y")
+            else if (NewDashBoard.isPrepaidYN == "Y")
             {
-                if (decimal.Parse(Total.Text.ToString(), NumberStyles.Currency) < NotEnough1)
+                if (decimal.Parse(Total.Text, NumberStyles.Currency) < NotEnough1)
                 {
                     await DisplayAlert("Error", "Payment amount must be greater than the required mimimum payment of:  $" + NotEnough1.ToString() + ".", "Ok");
                     return;
@@ -135,12 +135,12 @@ namespace NorleNia
         {
             string UtilityPhone = await SecureStorage.GetAsync("UtilityPhone");
 
-            if (NewDashBoard.isPrepaidYN.ToString() == "Y")
+            if (NewDashBoard.isPrepaidYN == "Y")
             {
                 string Number = await SecureStorage.GetAsync("Identifier0");
-                g = decimal.Parse(NewDashBoard.TotalAmount.ToString(), style);
+                g = decimal.Parse(NewDashBoard.TotalAmount, style);
 
-                if (NewDashBoard.disconnectFlag.ToString() == "Y" && NewDashBoard.isPrepaidYN != "Y")
+                if (NewDashBoard.disconnectFlag == "Y" && NewDashBoard.isPrepaidYN != "Y")
                 {
                     paymentText = "Your account is in a disconnected state, please contact our office at " + UtilityPhone.ToString() + " to get your current balance and to proceed with your payment.";
                 }
@@ -150,17 +150,17 @@ namespace NorleNia
                     // is an amount owed. This is the reverse of the postpaid branch below.
                     if (g < 0)
                     {
-                        paymentText = "You currently owe $" + g.ToString() + " on account " + Number.ToString() + ".";
+                        paymentText = "You currently owe $" + g.ToString() + " on account " + Number + ".";
                     }
 
                     if (g == 0)
                     {
-                        paymentText = "You currently have a zero balance on account " + Number.ToString() + ".";
+                        paymentText = "You currently have a zero balance on account " + Number + ".";
                     }
 
                     if (g > 0)
                     {
-                        paymentText = "You currently have a credit of $" + g.ToString() + " on account " + Number.ToString() + ".";
+                        paymentText = "You currently have a credit of $" + g.ToString() + " on account " + Number + ".";
                     }
                 }
             }
@@ -183,9 +183,9 @@ namespace NorleNia
 
 
                     string Number = await SecureStorage.GetAsync("Identifier0");
-                    g = decimal.Parse(NewDashBoard.TotalAmount.ToString(), style);
+                    g = decimal.Parse(NewDashBoard.TotalAmount, style);
 
-                    if (NewDashBoard.disconnectFlag.ToString() == "Y")
+                    if (NewDashBoard.disconnectFlag == "Y")
                     {
                         paymentText = "Your account is in a disconnected state, please contact our office at " + UtilityPhone.ToString() + " to get your current balance and to proceed with your payment.";
                     }
@@ -196,17 +196,17 @@ namespace NorleNia
                         // example, 42.10 reads as "You currently owe $42.10".
                         if (g < 0)
                         {
-                            paymentText = "You currently have a credit of $" + g.ToString() + " on account " + Number.ToString() + ".";
+                            paymentText = "You currently have a credit of $" + g.ToString() + " on account " + Number + ".";
                         }
 
                         if (g == 0)
                         {
-                            paymentText = "You currently have a zero balance on account " + Number.ToString() + ".";
+                            paymentText = "You currently have a zero balance on account " + Number + ".";
                         }
 
                         if (g > 0)
                         {
-                            paymentText = "You currently owe $" + g.ToString() + " on account " + Number.ToString() + ".";
+                            paymentText = "You currently owe $" + g.ToString() + " on account " + Number + ".";
 
                             // The past-due notice only appears when something is owed, the
                             // past-due amount is above zero and the account is not on draft
@@ -239,20 +239,20 @@ namespace NorleNia
                     // "DialogEnabled" is set to "1" before the dialer is launched, on every path
                     // through this method.
                     await SecureStorage.SetAsync("DialogEnabled", "1");
-                    await Launcher.TryOpenAsync(VarCode.ContactNumber.ToString());
+                    await Launcher.TryOpenAsync(VarCode.ContactNumber);
                     return;
                 }
                 else
                 {
                     await SecureStorage.SetAsync("DialogEnabled", "1");
-                    await Launcher.TryOpenAsync(VarCode.ContactNumber.ToString());
+                    await Launcher.TryOpenAsync(VarCode.ContactNumber);
                     return;
                 }
             }
             else
             {
                 await SecureStorage.SetAsync("DialogEnabled", "1");
-                await Launcher.TryOpenAsync(VarCode.ContactNumber.ToString());
+                await Launcher.TryOpenAsync(VarCode.ContactNumber);
                 return;
             }
 

@@ -273,7 +273,7 @@ namespace NorleNia
             await SecureStorage.SetAsync("DialogEnabled", "1");
             // The "DialogEnabled" flag is written before the launcher opens, so it is already set
             // when the app loses focus.
-            await Launcher.TryOpenAsync(VarCode.ContactNumber.ToString());
+            await Launcher.TryOpenAsync(VarCode.ContactNumber);
         }
         private async void OnHome(object sender, EventArgs e)
         {

@@ -165,9 +165,7 @@ namespace NorleNia
                 // live. Reordering these changes what the service reads.
                 ATSID1 = SignUpOne.AccountNumber;
                 ATSID2 = SignUpOne.VerificationNumber;
-                // Clicked and OnSubmit only reach this point when Secret.Text is non-empty, so
-                // ToString here does not run on null.
-                ATSID3 = Secret.Text.ToString();
+                ATSID3 = Secret.Text;
                 ATSID4 = secretAnswerId;
                 ATSID5 = NorleNia.SignUpTwo.EmailNumber;
                 ATSID6 = NorleNia.SignUpTwo.PasswordNumber;
@@ -314,7 +312,7 @@ namespace NorleNia
         private async void OnCall(object sender, EventArgs e)
         {
             await SecureStorage.SetAsync("DialogEnabled", "1");
-            await Launcher.TryOpenAsync(VarCode.ContactNumber.ToString());
+            await Launcher.TryOpenAsync(VarCode.ContactNumber);
         }
         private async void OnHome(object sender, EventArgs e)
         {
