@@ -29,7 +29,7 @@ namespace NorleNia
         public string appid { get; set; }
         public bool result { get; set; }
         public static Thickness Margin { set; get; }
-        public string l;
+        public string urlPart;
         /// <summary>
         /// Shared across pages; the constructor resets it to "Null" and OnPay sets "PayNow", so the
         /// next page can tell whether to open the payment flow.
@@ -141,13 +141,13 @@ namespace NorleNia
                 await SecureStorage.SetAsync("Identifier0", AccountNumber);
                 // The returned text is the chosen label, "Cancel", or null when the sheet is
                 // dismissed; null reaches OnSubmit, which shows the "pick a problem" alert.
-                OutageString = await DisplayActionSheet("Select Problem", "Cancel", null, Helpers.VarCode.OutageLabel.ToArray());
+                OutageString = await DisplayActionSheet("Select Problem", "Cancel", null, VarCode.OutageLabel.ToArray());
 
                 // Maps the chosen label back to its index; on no match OutageProblem keeps its
                 // previous value. With duplicate labels the last match wins.
                 for (int i = 0; i <= VarCode.OutageLabel.Count - 1; i++)
                 {
-                    if (Helpers.VarCode.OutageLabel[i] == OutageString)
+                    if (VarCode.OutageLabel[i] == OutageString)
                     {
                         OutageProblem = i;
 
@@ -360,7 +360,7 @@ namespace NorleNia
             Identifier0 = await SecureStorage.GetAsync("Identifier0");
             // The service receives a 1-based problem code: the first label (index 0) is sent as
             // "1".
-            int v = OutageProblem + 1;
+            int outageCode = OutageProblem + 1;
 
 
 
@@ -373,7 +373,7 @@ namespace NorleNia
                 {
                 ATSID1 = Identifier0;
                 ATSID2 = OutageString;
-                ATSID3 = v.ToString();
+                ATSID3 = outageCode.ToString();
                 // The unused key slots are always sent as the literal "None".
                 ATSID4 = "None"; 
                 ATSID5 = "None";
@@ -566,7 +566,7 @@ namespace NorleNia
                 string CompanyPhone1 = await SecureStorage.GetAsync("CompanyPhone1");
                 // Reads the same stored address as EmailAddress, using the key as spelled
                 // "EmaillAddress".
-                string A = await SecureStorage.GetAsync("EmaillAddress");
+                string OutageAddress = await SecureStorage.GetAsync("EmaillAddress");
 
 
 
@@ -579,7 +579,7 @@ namespace NorleNia
                     MailID1 = VarCode.UtilityName;
                     MailID2 = "None";
                     MailID3 = OutageString;
-                    MailID4 = A;
+                    MailID4 = OutageAddress;
                     MailID5 = "Member Email";
                     MailID6 = EmailToken;
                     MailID7 = "Account Number";
@@ -590,7 +590,7 @@ namespace NorleNia
                     MailID10 = "None";
                     MailID11 = CompanyName;
                     MailID12 = "Email Us";
-                    MailID13 = A;
+                    MailID13 = OutageAddress;
                     MailID14 = "Call Us";
                     MailID15 = CompanyPhone1;
                     MailID16 = Action;
@@ -729,9 +729,7 @@ namespace NorleNia
                 {
                     foreach (var pair in o)
                     {
-                        string key = pair.Key;
-                        JToken value = pair.Value;
-                        callId = value.ToString();
+                        callId = pair.Value.ToString();
                     }
                 }
                 OutageReturn();

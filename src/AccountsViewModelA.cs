@@ -59,7 +59,7 @@ namespace NorleNia
             // thousands.
             decimal amount = decimal.Parse(NewDashBoard.TotalAmount, System.Globalization.NumberStyles.AllowLeadingSign | System.Globalization.NumberStyles.AllowDecimalPoint | System.Globalization.NumberStyles.AllowThousands);
             decimal prepaidbalance = decimal.Parse(NewDashBoard.prepaidBalanceDEC, System.Globalization.NumberStyles.AllowLeadingSign | System.Globalization.NumberStyles.AllowDecimalPoint | System.Globalization.NumberStyles.AllowThousands);
-            decimal minanthere = decimal.Parse(NewDashBoard.minPrepayPaymentAmountDEC, System.Globalization.NumberStyles.AllowLeadingSign | System.Globalization.NumberStyles.AllowDecimalPoint | System.Globalization.NumberStyles.AllowThousands);
+            decimal minPrepayAmount = decimal.Parse(NewDashBoard.minPrepayPaymentAmountDEC, System.Globalization.NumberStyles.AllowLeadingSign | System.Globalization.NumberStyles.AllowDecimalPoint | System.Globalization.NumberStyles.AllowThousands);
 
             // three scenarios for Prepaid
 
@@ -103,7 +103,7 @@ namespace NorleNia
             else
             {
                 BillEnabledValue = true;
-                textcolor = Color.Black; ;
+                textcolor = Color.Black;
             }
 
             NewsA = new ObservableCollection<AccountItemA>();

@@ -48,9 +48,9 @@ namespace NorleNia {
 
         public static string callId;
 
-        public static decimal g;
+        public static decimal pastDueValue;
 
-        public static decimal d;
+        public static decimal balanceValue;
 
         public static string timeExtensionEligibleYN;
 
@@ -371,8 +371,8 @@ namespace NorleNia {
 
                     if ((xmlReader.Name.Equals("isMaint")) && (xmlReader.NodeType == XmlNodeType.Element))
                     {
-                       string newString0 = xmlReader.ReadString();
-                        await SecureStorage.SetAsync("isMaint", newString0);
+                       string maintFlag = xmlReader.ReadString();
+                        await SecureStorage.SetAsync("isMaint", maintFlag);
                         break;
                     }
                     if (xmlReader.EOF)
@@ -380,9 +380,9 @@ namespace NorleNia {
                 }
 
 
-                string ismaintstring = await SecureStorage.GetAsync("isMaint");
+                string storedMaintFlag = await SecureStorage.GetAsync("isMaint");
 
-                if ((string.IsNullOrEmpty(ismaintstring)) || (ismaintstring != "FALSE"))
+                if ((string.IsNullOrEmpty(storedMaintFlag)) || (storedMaintFlag != "FALSE"))
                 {
 
                     
@@ -464,23 +464,23 @@ namespace NorleNia {
 
                     if ((xmlReader.Name.Equals("balance")) && (xmlReader.NodeType == XmlNodeType.Element))
                     {
-                        d = Decimal.Parse(xmlReader.ReadString(), NumberStyles.Currency);
-                        Balance = d.ToString("0.00");
+                        balanceValue = Decimal.Parse(xmlReader.ReadString(), NumberStyles.Currency);
+                        Balance = balanceValue.ToString("0.00");
                     }
 
                     if ((xmlReader.Name.Equals("pastDueAmount")) && (xmlReader.NodeType == XmlNodeType.Element))
                     {
-                        g = Decimal.Parse(xmlReader.ReadString(), NumberStyles.Currency);
-                        PastDueAmount = g.ToString("0.00");
+                        pastDueValue = Decimal.Parse(xmlReader.ReadString(), NumberStyles.Currency);
+                        PastDueAmount = pastDueValue.ToString("0.00");
 
-                        if (d == g)
+                        if (balanceValue == pastDueValue)
                         {
-                            TotalAmount = g.ToString("0.00");
+                            TotalAmount = pastDueValue.ToString("0.00");
                         }
                         else
                            if (Balance == "0.00" && PastDueAmount != "0.00")
                         {
-                            TotalAmount = g.ToString("0.00");
+                            TotalAmount = pastDueValue.ToString("0.00");
                         }
                         else
                         {
@@ -683,23 +683,13 @@ namespace NorleNia {
              string dateFormatter(string inputString)
         {
 
-            string HtmlPost;
+            string yearReformatted = inputString.Substring(0, 4);
 
-            string outputString1;
+            string monthReformatted = inputString.Substring(5, 2);
 
-            string newString0 = inputString;
+            string dayReformatted = inputString.Substring(8, 2);
 
-            string iy = newString0.Substring(0, 4);
-
-            string im = newString0.Substring(5, 2);
-
-            string iz = newString0.Substring(8, 2);
-
-            outputString1 = (im + "/" + iz + "/" + iy);
-
-            HtmlPost = outputString1;
-
-            return HtmlPost;
+            return monthReformatted + "/" + dayReformatted + "/" + yearReformatted;
         }
    
 

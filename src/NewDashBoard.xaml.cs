@@ -47,7 +47,7 @@ namespace NorleNia
 
         public string appid { get; set; } 
         public bool result { get; set; }
-        public string l;
+        public string urlPart;
         public int OutageProblem { get; set; }
         public string OutageString { get; set; }
         public static string Balance;
@@ -80,14 +80,14 @@ namespace NorleNia
         public static string WasSelected;
         public string WebURL { get; set; }
         /// <summary>
-        /// g holds the last parsed past-due amount and d the last parsed balance. Both are static
+        /// pastDueValue holds the last parsed past-due amount and balanceValue the last parsed balance. Both are static
         /// and live across loads.
         /// </summary>
-        public static decimal g;
-        public static decimal d;
+        public static decimal pastDueValue;
+        public static decimal balanceValue;
         public static float MaxReading;
         public string monthName;
-        public float temp90;
+        public float usageReading;
         public string callId { get; set; }
         private string ATSID1;
         private string ATSID2;
@@ -487,7 +487,7 @@ namespace NorleNia
                 string AccountNumber = await SecureStorage.GetAsync("Identifier0");
                 // Action-sheet index 0 becomes outage code 1, so codes are one-based in the order
                 // of VarCode.OutageLabel.
-                int OutagePro = OutageProblem + 1;
+                int outageCode = OutageProblem + 1;
 
 
 
@@ -621,7 +621,7 @@ namespace NorleNia
                         case "reportOutage":
                             ATSID1 = AccountNumber;
                             ATSID2 = OutageString;    //OutageType
-                            ATSID3 = OutagePro.ToString();   //OutageCode
+                            ATSID3 = outageCode.ToString();
                             ATSID4 = "None";
                             ATSID5 = "None";
                             ATSID6 = "None";
@@ -747,7 +747,7 @@ namespace NorleNia
             {
                 string AccountNumber = await SecureStorage.GetAsync("Identifier0");
                 await SecureStorage.GetAsync("UserURL");
-                l = null;
+                urlPart = null;
                 XmlReader xmlReader = XmlReader.Create(new StringReader(content));
                 // ReadString moves the reader past the element. The EOF check ends the loop once
                 // the reader has consumed the document.
@@ -757,8 +757,8 @@ namespace NorleNia
 
                     if ((xmlReader.Name.Equals("sessionGuid")) && (xmlReader.NodeType == XmlNodeType.Element))
                     {
-                        String sa = await SecureStorage.GetAsync("DialogEnabled");
-                        l = xmlReader.ReadString();
+                        await SecureStorage.GetAsync("DialogEnabled");
+                        urlPart = xmlReader.ReadString();
 
                     }
 
@@ -768,7 +768,7 @@ namespace NorleNia
 
                 // Without a sessionGuid element there is no session to add to the URL, so the user
                 // is sent back to the menu.
-                if (string.IsNullOrEmpty(l)) 
+                if (string.IsNullOrEmpty(urlPart)) 
                 {
                     popupAccountsView.IsVisible = false;
                     activityIndicator.IsVisible = false;
@@ -788,7 +788,7 @@ namespace NorleNia
                     // The session value is appended directly after VarCode.NotificationURL, so
                     // that base URL must end where the session value belongs, followed by the
                     // account number parameter.
-                    string UserSite = VarCode.NotificationURL + l + "&accountno=" + AccountNumber;
+                    string UserSite = VarCode.NotificationURL + urlPart + "&accountno=" + AccountNumber;
                     var UserSiteURI = new Uri(UserSite);
                     await SecureStorage.SetAsync("DialogEnabled", "1");
                     await Browser.OpenAsync(UserSiteURI, new BrowserLaunchOptions
@@ -809,7 +809,7 @@ namespace NorleNia
                     AccountA.IsVisible = true;
                     // Built the same way as the notification link, but on VarCode.LoginURL. The
                     // final else branch opens the same page for any other WebURL value.
-                    string UserSite = VarCode.LoginURL + l + "&accountno=" + AccountNumber;
+                    string UserSite = VarCode.LoginURL + urlPart + "&accountno=" + AccountNumber;
                     var UserSiteURI = new Uri(UserSite);
                     await SecureStorage.SetAsync("DialogEnabled", "1");
                     await Browser.OpenAsync(UserSiteURI, new BrowserLaunchOptions
@@ -828,7 +828,7 @@ namespace NorleNia
                     popupAccountsView.IsVisible = false;
                     activityIndicator.IsVisible = false;
                     AccountA.IsVisible = true;
-                    string UserSite = VarCode.LoginURL + l + "&accountno=" + AccountNumber;
+                    string UserSite = VarCode.LoginURL + urlPart + "&accountno=" + AccountNumber;
                     var UserSiteURI = new Uri(UserSite);
                     await SecureStorage.SetAsync("DialogEnabled", "1");
                     await Browser.OpenAsync(UserSiteURI, new BrowserLaunchOptions
@@ -866,7 +866,7 @@ namespace NorleNia
 
             try
             {
-                l = null;
+                urlPart = null;
                 XmlReader xmlReader = XmlReader.Create(new StringReader(content));
 
 
@@ -878,7 +878,7 @@ namespace NorleNia
                     if ((xmlReader.Name.Equals("usageURL")) && (xmlReader.NodeType == XmlNodeType.Element))
                     {
 
-                        l = xmlReader.ReadString();
+                        urlPart = xmlReader.ReadString();
                     }
 
 
@@ -891,7 +891,7 @@ namespace NorleNia
 
                 // A missing or empty usageURL is shown as an upcoming feature rather than as an
                 // error.
-                if (string.IsNullOrEmpty(l))
+                if (string.IsNullOrEmpty(urlPart))
                 {
                     popupAccountsView.IsVisible = false;
                     activityIndicator.IsVisible = false;
@@ -907,7 +907,7 @@ namespace NorleNia
                     // The returned text is used as an absolute URI as is. A relative or malformed
                     // value makes the Uri constructor throw UriFormatException, which the
                     // XmlException catch does not handle.
-                    var UserSiteURI = new Uri(l);
+                    var UserSiteURI = new Uri(urlPart);
                     await SecureStorage.SetAsync("DialogEnabled", "1");
                     await Browser.OpenAsync(UserSiteURI, new BrowserLaunchOptions
                     {
@@ -1016,13 +1016,13 @@ namespace NorleNia
                 // directly.
                 if (Device.RuntimePlatform == "Android")
                 {
-                    l = "http://docs.google.com/gview?embedded=true&url=" + PartA + PartB;
+                    urlPart = "http://docs.google.com/gview?embedded=true&url=" + PartA + PartB;
                 }
                 else
                 {
-                    l = PartA + PartB;
+                    urlPart = PartA + PartB;
                 }
-                var UserSiteURI = new Uri(l);
+                var UserSiteURI = new Uri(urlPart);
 
                 await SecureStorage.SetAsync("DialogEnabled", "1");
                 await Browser.OpenAsync(UserSiteURI, new BrowserLaunchOptions
@@ -1146,11 +1146,11 @@ namespace NorleNia
                     if ((xmlReader.Name.Equals("isMaint")) && (xmlReader.NodeType == XmlNodeType.Element))
                     {
 
-                        String l = xmlReader.ReadString();
+                        String maintFlag = xmlReader.ReadString();
 
 
 
-                        await SecureStorage.SetAsync("isMaint", l);
+                        await SecureStorage.SetAsync("isMaint", maintFlag);
 
 
                         break;
@@ -1162,10 +1162,10 @@ namespace NorleNia
                         break;
                 }
 
-                string has = await SecureStorage.GetAsync("isMaint");
+                string storedMaintFlag = await SecureStorage.GetAsync("isMaint");
                 // Only the exact text "FALSE" counts as not in maintenance. Empty, missing,
                 // lowercase or any other value blocks the account load.
-                if (string.IsNullOrEmpty(has) || has != "FALSE")
+                if (string.IsNullOrEmpty(storedMaintFlag) || storedMaintFlag != "FALSE")
                 {
                     content = null;
                     popupAccountsView.IsVisible = false;
@@ -1370,9 +1370,7 @@ namespace NorleNia
                     foreach (var x in jsonResponse)
                     {
 
-                        string name = x.Key;
-                        JToken value = x.Value;
-                        callId = value.ToString();
+                        callId = x.Value.ToString();
                     }
                 }
 
@@ -1414,20 +1412,19 @@ namespace NorleNia
                                     // that differs from the device's culture can throw
                                     // FormatException here, and the XmlException handler below
                                     // does not catch it.
-                                    decimal temp5 = decimal.Parse(xmlReader.ReadString());
-                                    temp90 = (float)temp5;
+                                    usageReading = (float)decimal.Parse(xmlReader.ReadString());
 
                                     break;
                                 case "readingClass":
-                                    String temp9 = xmlReader.ReadString();
+                                    String readingClass = xmlReader.ReadString();
                                     // Only KWH readings are kept. The month and usage stored are
                                     // whatever "readingDate" and "usage" last set, so each
                                     // reading's date and usage must appear before its
                                     // "readingClass".
-                                    if (temp9 == "KWH")
+                                    if (readingClass == "KWH")
                                     {
                                         Month.Add(monthName);
-                                        Reading.Add(temp90);
+                                        Reading.Add(usageReading);
 
                                     }
                                     break;
@@ -1529,31 +1526,31 @@ namespace NorleNia
                         // NumberStyles.Currency accepts currency symbols, thousands separators and
                         // parenthesised negatives of the current culture. The value is then stored
                         // as a plain two-decimal string.
-                        d = decimal.Parse(xmlReader.ReadString(), NumberStyles.Currency);
-                        Balance = d.ToString("0.00");
+                        balanceValue = decimal.Parse(xmlReader.ReadString(), NumberStyles.Currency);
+                        Balance = balanceValue.ToString("0.00");
                     }
 
                     if ((xmlReader.Name.Equals("pastDueAmount")) && (xmlReader.NodeType == XmlNodeType.Element))
                     {
-                        // This comparison uses d, which the "balance" element sets. It only
+                        // This comparison uses balanceValue, which the "balance" element sets. It only
                         // reflects this response if "balance" comes before "pastDueAmount" in the
-                        // XML. d is static, so a missing "balance" leaves the value from an
+                        // XML. balanceValue is static, so a missing "balance" leaves the value from an
                         // earlier account in place.
-                        g = decimal.Parse(xmlReader.ReadString(), NumberStyles.Currency);
-                        PastDueAmount = g.ToString("0.00");
+                        pastDueValue = decimal.Parse(xmlReader.ReadString(), NumberStyles.Currency);
+                        PastDueAmount = pastDueValue.ToString("0.00");
 
                         // When the balance and past-due amount are equal, the past-due figure is
                         // the total. When the balance is "0.00" but something is past due, the
                         // past-due figure is also used. Otherwise the balance is the total. For
                         // example, balance 120.50 with past due 40.00 gives a total of 120.50, and
                         // balance 0.00 with past due 40.00 gives 40.00.
-                        if (d == g)
+                        if (balanceValue == pastDueValue)
                         {
-                            TotalAmount = g.ToString("0.00");
+                            TotalAmount = pastDueValue.ToString("0.00");
                         }
                         else if (Balance == "0.00" && PastDueAmount != "0.00")
                         {
-                            TotalAmount = g.ToString("0.00");
+                            TotalAmount = pastDueValue.ToString("0.00");
                         }
                         else
                         {

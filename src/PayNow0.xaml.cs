@@ -23,8 +23,8 @@ namespace NorleNia
         public string paymentText { get; set; }
 
         public string pastDueText { get; set; }
-        public string l;
-        public decimal g;
+        public string urlPart;
+        public decimal totalAmount;
 
         private string SEDCID1;
         private string SEDCID2;
@@ -65,8 +65,8 @@ namespace NorleNia
         {
             // Both dashboard amounts are parsed with currency style, so values such as "$25.00"
             // are accepted.
-            var NotEnough1 = decimal.Parse(NewDashBoard.minPrepayPaymentAmountDEC, NumberStyles.Currency);
-            var MaxPayment = decimal.Parse(NewDashBoard.prepaidBalanceDEC, NumberStyles.Currency);
+            var minimumPayment = decimal.Parse(NewDashBoard.minPrepayPaymentAmountDEC, NumberStyles.Currency);
+            var prepaidBalance = decimal.Parse(NewDashBoard.prepaidBalanceDEC, NumberStyles.Currency);
 
             // The limits are checked in this order: empty, not a number or below 1, above VarCode.MaxPayment, then
             // the prepaid minimum. The first failure shows an alert and stops without calling the
@@ -91,9 +91,9 @@ namespace NorleNia
 
             else if (NewDashBoard.isPrepaidYN == "Y")
             {
-                if (decimal.Parse(Total.Text, NumberStyles.Currency) < NotEnough1)
+                if (decimal.Parse(Total.Text, NumberStyles.Currency) < minimumPayment)
                 {
-                    await DisplayAlert("Error", "Payment amount must be greater than the required mimimum payment of:  $" + NotEnough1.ToString() + ".", "Ok");
+                    await DisplayAlert("Error", "Payment amount must be greater than the required mimimum payment of:  $" + minimumPayment.ToString() + ".", "Ok");
                     return;
                 }
                 else
@@ -138,7 +138,7 @@ namespace NorleNia
             if (NewDashBoard.isPrepaidYN == "Y")
             {
                 string Number = await SecureStorage.GetAsync("Identifier0");
-                g = decimal.Parse(NewDashBoard.TotalAmount, style);
+                totalAmount = decimal.Parse(NewDashBoard.TotalAmount, style);
 
                 if (NewDashBoard.disconnectFlag == "Y" && NewDashBoard.isPrepaidYN != "Y")
                 {
@@ -148,19 +148,19 @@ namespace NorleNia
                 {
                     // For prepaid accounts a positive TotalAmount is a credit and a negative one
                     // is an amount owed. This is the reverse of the postpaid branch below.
-                    if (g < 0)
+                    if (totalAmount < 0)
                     {
-                        paymentText = "You currently owe $" + g.ToString() + " on account " + Number + ".";
+                        paymentText = "You currently owe $" + totalAmount.ToString() + " on account " + Number + ".";
                     }
 
-                    if (g == 0)
+                    if (totalAmount == 0)
                     {
                         paymentText = "You currently have a zero balance on account " + Number + ".";
                     }
 
-                    if (g > 0)
+                    if (totalAmount > 0)
                     {
-                        paymentText = "You currently have a credit of $" + g.ToString() + " on account " + Number + ".";
+                        paymentText = "You currently have a credit of $" + totalAmount.ToString() + " on account " + Number + ".";
                     }
                 }
             }
@@ -183,7 +183,7 @@ namespace NorleNia
 
 
                     string Number = await SecureStorage.GetAsync("Identifier0");
-                    g = decimal.Parse(NewDashBoard.TotalAmount, style);
+                    totalAmount = decimal.Parse(NewDashBoard.TotalAmount, style);
 
                     if (NewDashBoard.disconnectFlag == "Y")
                     {
@@ -194,27 +194,27 @@ namespace NorleNia
                         // For postpaid accounts the sign is reversed from the prepaid branch: a
                         // negative TotalAmount is a credit and a positive one is owed. For
                         // example, 42.10 reads as "You currently owe $42.10".
-                        if (g < 0)
+                        if (totalAmount < 0)
                         {
-                            paymentText = "You currently have a credit of $" + g.ToString() + " on account " + Number + ".";
+                            paymentText = "You currently have a credit of $" + totalAmount.ToString() + " on account " + Number + ".";
                         }
 
-                        if (g == 0)
+                        if (totalAmount == 0)
                         {
                             paymentText = "You currently have a zero balance on account " + Number + ".";
                         }
 
-                        if (g > 0)
+                        if (totalAmount > 0)
                         {
-                            paymentText = "You currently owe $" + g.ToString() + " on account " + Number + ".";
+                            paymentText = "You currently owe $" + totalAmount.ToString() + " on account " + Number + ".";
 
                             // The past-due notice only appears when something is owed, the
                             // past-due amount is above zero and the account is not on draft
                             // (draftFlag "N").
-                            decimal i = decimal.Parse(NewDashBoard.PastDueAmount, style);
-                            if (i > 0 && NewDashBoard.draftFlag == "N")
+                            decimal pastDue = decimal.Parse(NewDashBoard.PastDueAmount, style);
+                            if (pastDue > 0 && NewDashBoard.draftFlag == "N")
                             {
-                                pastDueText = "You have a past due amount of $" + i.ToString() + " that must be paid by 5pm on your cutoff date to avoid disconnection.";
+                                pastDueText = "You have a past due amount of $" + pastDue.ToString() + " that must be paid by 5pm on your cutoff date to avoid disconnection.";
                                 PastDue.IsVisible = true;
                             }
                         }
@@ -308,15 +308,15 @@ namespace NorleNia
             {
                 try
                 {
-                    var response1 = await client.PostAsync(SEDCUrl,
+                    var response = await client.PostAsync(SEDCUrl,
                         new StringContent(SEDCInfo, Encoding.UTF8,
                         "application/json"));
 
                     // A non-success HTTP status throws here and lands in the catch below, which
                     // returns the user to the menu.
-                    response1.EnsureSuccessStatusCode();
+                    response.EnsureSuccessStatusCode();
 
-                    content = await response1.Content.ReadAsStringAsync();
+                    content = await response.Content.ReadAsStringAsync();
 
                     CallSEDC(content);
 
@@ -361,11 +361,11 @@ namespace NorleNia
                 }
                 else
                 {
-                    var participants = (string)json.SelectToken("ConvenienceFee");
+                    var convenienceFee = (string)json.SelectToken("ConvenienceFee");
 
                     // A missing or empty ConvenienceFee is treated as a processor failure, so the
                     // next step is never reached without a fee.
-                    if (String.IsNullOrEmpty(participants))
+                    if (String.IsNullOrEmpty(convenienceFee))
                     {
                         popupActivityView.IsVisible = false;
                         activityIndicator.IsVisible = false;
@@ -379,7 +379,7 @@ namespace NorleNia
                     {
                         // The fee is kept in secure storage under "Fee" so the next payment step
                         // can read it.
-                        await SecureStorage.SetAsync("Fee", participants);
+                        await SecureStorage.SetAsync("Fee", convenienceFee);
 
                         popupActivityView.IsVisible = false;
                         activityIndicator.IsVisible = false;

@@ -22,7 +22,7 @@ namespace NorleNia
             Task<bool> LaunchApp(string uri);
         }
 
-        public string l = null;
+        public string urlPart = null;
         public string appid {get; set;}
         public bool result { get; set; }
         public string UserName { get; set; }

@@ -23,7 +23,7 @@ namespace NorleNia
             Task<bool> LaunchApp(string uri);
         }
 
-        public string l = null;
+        public string urlPart = null;
         public string appid { get; set; }
         public bool result { get; set; }
         public string UserName { get; set; }
@@ -167,8 +167,8 @@ namespace NorleNia
                 ATSID2 = SignUpOne.VerificationNumber;
                 ATSID3 = Secret.Text;
                 ATSID4 = secretAnswerId;
-                ATSID5 = NorleNia.SignUpTwo.EmailNumber;
-                ATSID6 = NorleNia.SignUpTwo.PasswordNumber;
+                ATSID5 = SignUpTwo.EmailAddress;
+                ATSID6 = SignUpTwo.NewPassword;
                 ATSID7 = "None";
                 ATSID8 = "None";
                 ATSID9 = "None";

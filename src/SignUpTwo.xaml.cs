@@ -11,8 +11,8 @@ namespace NorleNia
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class SignUpTwo : ContentPage
     {
-        public static string EmailNumber { get; set; }
-        public static string PasswordNumber { get; set; }
+        public static string EmailAddress { get; set; }
+        public static string NewPassword { get; set; }
 
         public SignUpTwo()
         {
@@ -35,8 +35,8 @@ namespace NorleNia
             }
             else
             {
-                EmailNumber = Email.Text;
-                PasswordNumber = Password.Text;
+                EmailAddress = Email.Text;
+                NewPassword = Password.Text;
                 await Navigation.PushAsync(new SignUpThree(), false);
             }
         }

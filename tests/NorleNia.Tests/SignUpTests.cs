@@ -14,8 +14,8 @@ public class SignUpTests : AppSession
     public void ANewUserRegistersAndCanThenSignIn()
     {
         Assert.Contains("options: 1) What was the name of your first pet? | 2) In what town were you born?", UpToSignUpThree("4321"));
-        Assert.Equal("alex@example.com", SignUpTwo.EmailNumber);
-        Assert.Equal("Ridge789", SignUpTwo.PasswordNumber);
+        Assert.Equal("alex@example.com", SignUpTwo.EmailAddress);
+        Assert.Equal("Ridge789", SignUpTwo.NewPassword);
         Assert.Contains("ALERT Alert: Please Make Sure That You Have Selected A Secret Question", Run("tap Submit"));
 
         Run("answer", "pick 2", "type Answer Norle");
